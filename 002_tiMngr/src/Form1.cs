@@ -1,0 +1,987 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+using TradeIdeas.TIProData;
+using TradeIdeas.ServerConnection;
+using System.Reflection;
+using System.Diagnostics;
+using System.Security.Permissions;
+using System.Security.AccessControl;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using System.IO;
+using System.Globalization;
+using System.Drawing;
+
+namespace tiMngr
+{
+    public partial class Form1 : Form
+    {
+        private bool getSettings = true;
+        private static ConnectionMaster _connectionMaster;
+        public static ConnectionMaster Connection { get { return _connectionMaster; } }
+
+        private List<StreamingAlerts> _streamingAlerts = new List<StreamingAlerts>();
+        private string messagePreview;
+        CultureInfo usaFmt = new CultureInfo("en-US");
+        public TimeZoneInfo estTimeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
+
+        private Dictionary<string, int> streamNames = new Dictionary<string, int>();
+        private Dictionary<string, string> altStreamNames = new Dictionary<string, string>();
+        private bool userInfoChanged;
+
+        private uint WM_TYMTRDRREQ;
+        private uint WM_TYMTRDRSTATUS;
+        private IntPtr tymAPIslot = new IntPtr(7);
+        private long TYMOkayTm;
+        private bool TYMOkay;
+        private Stopwatch myStopWatch = Stopwatch.StartNew();
+        private bool TymFirstInit;
+        private AppDomain currentDomain = AppDomain.CurrentDomain;
+
+        public Form1()
+        {
+            InitializeComponent();
+            
+            //check for more than one copy running...
+            Process[] NumProc = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location));
+            // Counts processes with this executable's name, so a second copy closes itself after a
+            // short notice.
+            if (NumProc.Length > 1)
+            {
+                Form1.AutoClosingMessageBox.Show("ixtaroPRO Trade-Ideas Alert Manager Already Active!", "tiMngr", 2500);
+                Process.GetCurrentProcess().Kill();
+            }
+
+            currentDomain.AssemblyResolve += new ResolveEventHandler(currentDomain_AssemblyResolve);
+ 
+            _connectionMaster = new ConnectionMaster(null);
+            _connectionMaster.PingManager.PingUpdate += new PingUpdate(_pingManager_PingUpdate);
+
+            _connectionMaster.LoginManager.AccountStatusUpdate += new AccountStatusUpdate(_LoginManager_AccountStatus);
+            _connectionMaster.ConnectionBase.Preview += new Preview(_ConnectionBase_Preview);
+            _connectionMaster.ConnectionBase.ConnectionStatusUpdate += new ConnectionStatusUpdate(_ConnectionBase_ConnectionStatusUpdate);
+
+            this.Text = "ixtaroPRO Trade-Ideas Alert Manager (v20140830)";
+            this.Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+
+            ToolTip toolTip1 = new ToolTip();
+            toolTip1.SetToolTip(this.usernameTextBox, "case-sensitive Trade-Ideas username");
+            toolTip1.SetToolTip(this.passwordTextBox, "case-sensitive Trade-Ideas password");
+
+            // Both sides register the same message names, so they get the same message IDs across
+            // processes. The IDs are known only after this call, so WndProc compares against zero
+            // until then.
+            WM_TYMTRDRREQ = Win32Api.RegisterWindowMessage("WM_TYMTRDRREQ");
+            WM_TYMTRDRSTATUS = Win32Api.RegisterWindowMessage("WM_TYMTRDRSTATUS");
+        }
+
+        public bool AlmostEquals(double double1, double double2, double precision)
+        {
+            return (Math.Abs(double1 - double2) <= precision);
+        }
+
+        private void SendTYMHandle(IntPtr WinHndl)
+        {
+          IntPtr TYMhwnd = Win32Api.FindWindow("TymTrdrMain", null);
+
+          // Announces this window's handle to the companion window in the slot given by
+          // tymAPIslot. The companion replies with WM_TYMTRDRSTATUS, which WndProc uses to mark
+          // the link as up.
+          Win32Api.SendMessage(TYMhwnd, WM_TYMTRDRREQ, tymAPIslot, WinHndl);
+          // The time is stamped even if no reply comes. The timer therefore waits a full 15 s
+          // before trying again, instead of resending on every 200 ms tick.
+          TYMOkayTm = myStopWatch.ElapsedMilliseconds;
+        }
+
+        private void SendTYMRequest(string MsgS)
+        {
+            if (MsgS.Equals(""))
+            {
+                return;
+            }
+
+            IntPtr TYMhwnd = Win32Api.FindWindow("TymTrdrMain", null);
+            ushort AtomNum;
+
+            // A global atom holds at most 255 characters, so the message goes out in 250-character
+            // chunks. Each chunk except the last ends with char 1, which marks that more text
+            // follows. The slot number is prefixed to every chunk.
+            while (MsgS.Length > 250)
+            {
+                AtomNum = Win32Api.GlobalAddAtom(tymAPIslot.ToString() + MsgS.Substring(0, 250) + Convert.ToChar(1));
+                MsgS = MsgS.Substring(250);
+                // The remainder has already been cut off before this check. A failed atom
+                // therefore drops the rest of the message, not just this chunk.
+                if (AtomNum == 0)
+                {
+                    return;
+                }
+                // SendMessage is synchronous, so the receiving window has read the atom before it
+                // is deleted on the next line.
+                Win32Api.SendMessage(TYMhwnd, WM_TYMTRDRREQ, new IntPtr(0), new IntPtr(AtomNum));
+                Win32Api.GlobalDeleteAtom(AtomNum);
+            }
+
+            AtomNum = Win32Api.GlobalAddAtom(tymAPIslot.ToString() + MsgS);
+            if (AtomNum == 0)
+            {
+                return;
+            }
+
+            Win32Api.SendMessage(TYMhwnd, WM_TYMTRDRREQ, new IntPtr(0), new IntPtr(AtomNum));
+            Win32Api.GlobalDeleteAtom(AtomNum);
+        }
+
+        [PermissionSet(SecurityAction.Demand, Name = "FullTrust")]
+        protected override void WndProc(ref System.Windows.Forms.Message m)
+        {
+            // Every WM_TYMTRDRSTATUS refreshes the liveness stamp. Only the change from down to up
+            // is written to the list. The message is handled here and is not passed to the base
+            // class.
+            if (m.Msg == WM_TYMTRDRSTATUS)
+            {
+                if (!TYMOkay)
+                {
+                    DateTime timeNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, estTimeZoneInfo);
+                    string timeS = String.Format("{0:M/dd, H:mm:ss}", timeNow);
+                    resultsTextBox.Items.Insert(0, timeS + ": ixtaroPRO Link Established!");
+                }
+                TYMOkay = true;
+                TYMOkayTm = myStopWatch.ElapsedMilliseconds;
+                return;
+            }
+            base.WndProc(ref m);
+        }
+
+        private void SaveSettings()
+        {
+            // The file is written only after the user has changed a field, so a plain open and
+            // close leaves it as it is. The window position and the list of lines are saved
+            // together.
+            if (!userInfoChanged)
+            { return; }
+
+            string TmpStr = 
+                "userid=" + usernameTextBox.Text + Environment.NewLine +
+                "pwrd=" + passwordTextBox.Text + Environment.NewLine;
+
+            string logOnOff;
+            if (logAlertsBox.Checked )
+            { logOnOff = "1"; }
+            else
+            { logOnOff = "0"; }
+
+            TmpStr = 
+                TmpStr + "wintop=" + this.Top.ToString() + Environment.NewLine+
+                "winleft=" + this.Left.ToString() + Environment.NewLine +
+                "winwidth=" + this.Width.ToString() + Environment.NewLine;
+            TmpStr +=
+                "logalerts=" + logOnOff + Environment.NewLine;
+            string line;
+            // Lines are saved without brackets, so the same entry loads back as one "alert=" line
+            // per entry.
+            foreach (string xLine in textBox1.Text.Split('\n'))
+            {
+                line = xLine;
+                line = line.Replace("\r", String.Empty).Trim();
+                line = line.Replace("[", String.Empty);
+                line = line.Replace("]", String.Empty);
+                if (!line.Equals(""))
+                {
+                    TmpStr =
+                        TmpStr + "alert=" + line + Environment.NewLine;
+                }
+            }
+
+            System.IO.File.WriteAllText(@"\tymdata\tiMngr.cfg", TmpStr, Encoding.ASCII);
+        }
+
+        private string AddPriceFieldToReq(string dums)
+        {
+                // A request that already asks for Price is returned unchanged, so repeated logins
+                // never add a second Price field.
+                if (dums.Contains("=Price"))
+                { return(dums); }
+                // Scans right to left for the last "=" that directly follows a digit, then
+                // collects the digits before it. Example: "...&show3=Symbol" gives showNum "3", so
+                // "&show4=Price" is appended. The loop stops at i > 1, so a digit at index 0 is
+                // never read.
+                int i = dums.Length - 1;
+                string showNum = "";
+                for (; i > 1; i--)
+                {
+                    if (!showNum.Equals(""))
+                    {
+                        if (!Char.IsNumber(dums[i - 1]))
+                            break;
+                        showNum = dums[i - 1] + showNum;
+                    }
+                    if ((dums[i]).Equals('=') && Char.IsNumber(dums[i - 1]))
+                    {
+                        showNum = dums[i - 1].ToString();
+                    }
+                }
+                // If no "showN=" pattern is found, the request goes out without a Price field.
+                // Alerts from that stream then land in the "NO PRICE" warning branch of the data
+                // handler.
+                if (!showNum.Equals(""))
+                    dums = dums + "&show" + (Convert.ToInt16(showNum) + 1).ToString() + "=Price";
+
+            return (dums);
+        }
+
+        private void loginButton_Click(object sender, EventArgs e)
+        {
+            SaveSettings();
+
+            // A new connection factory and new credentials are set only when no user is signed in
+            // yet or the account was taken over by another session. Otherwise the existing
+            // connection is reused and only the streams are rebuilt.
+            if ( (_connectionMaster.LoginManager.Username == null) || 
+                (_connectionMaster.LoginManager.AccountStatus.ToString().Equals("AnotherUser")) )
+            {
+                _connectionMaster.LoginManager.LogOut();
+                _connectionMaster.LoginManager.AccountStatus.ToString().Equals("AnotherUser");
+                _connectionMaster.LoginManager.Username = usernameTextBox.Text;
+                _connectionMaster.LoginManager.Password = passwordTextBox.Text;
+
+                _connectionMaster.ConnectionBase.ConnectionFactory = (TradeIdeas.ServerConnection.IConnectionFactory)new TradeIdeas.ServerConnection.TcpIpConnectionFactory("server.trade-ideas.com", 443);
+            }
+
+            // Old streams are stopped and the name maps are cleared before the text is parsed
+            // again. Without this, the Add calls below would throw on names left over from the
+            // previous login.
+            if (_streamingAlerts != null)
+            {
+                foreach (StreamingAlerts sa in _streamingAlerts)
+                {
+                    sa.Stop();
+                }
+            }
+            _streamingAlerts.Clear();
+            streamNames.Clear();
+            altStreamNames.Clear();
+
+            string dums = "";
+            int DumN = 0;
+            int dumo = 0;
+            int dumDir = 0;
+            string impL = "";
+
+            foreach (string xLine in textBox1.Text.Split('\n'))
+              {
+                    DumN++;
+                    dums = xLine;
+                    // The ";" test runs before trimming. Only a semicolon in the very first column
+                    // makes a line a comment.
+                    if (!dums.StartsWith(";"))
+                    {
+                        dums = dums.Replace("\r", String.Empty).Trim();
+                        dums = dums.Replace("[", String.Empty);
+                        dums = dums.Replace("]", String.Empty);
+                        dums = dums.Replace("\"", String.Empty);
+                        dums = dums.Replace("http://www.trade-ideas.com/View.php?", String.Empty);
+
+                        if (!dums.Equals(""))
+                        {
+                            // Each line has the form "[+/-]name,URL". The sign is saved as the
+                            // direction: +1 long, -1 short, 0 none. A line without a comma aborts
+                            // the whole login, and streams already started for earlier lines keep
+                            // running.
+                            dumo = dums.IndexOf(',');
+                            if (dumo == -1)
+                            {
+                                Form1.AutoClosingMessageBox.Show("rowNumber " + DumN.ToString() + ": \"" + dums +
+                                    "\"\n\nInvalid Request Format! Should be: \"+/-name,URL\" or \"name,URL\", where \"name\" is the ixtaroPRO Alert Name (+/-), and \"URL\" is the Trade-Ideas Alert URL to use!",
+                                    "tiMngr", 25000);
+                                return;
+                            }
+                            impL = dums.Substring(0, dumo);
+
+                            dumDir = 0;
+                            if (impL.StartsWith("+"))
+                            {
+                                dumDir = 1;
+                                impL = impL.Substring(1);
+                            }
+                            else if (impL.StartsWith("-"))
+                            {
+                                dumDir = -1;
+                                impL = impL.Substring(1);
+                            }
+                            string impLL = impL;
+
+                            if (!impL.Equals(""))
+                            {
+                                // When the URL carries "WN=", the row number is inserted into the
+                                // window name, for example "WN=Gap Up" becomes "WN=5: Gap Up". The
+                                // decoded value becomes the lookup key, so the key matches the
+                                // WindowName the server reports back for that stream.
+                                int dumO = dums.IndexOf("WN=");
+                                if (dumO > 0)
+                                {
+                                    dums = dums.Insert(dumO + 3, DumN.ToString() + ": ");
+                                    impL = "";
+                                    dumO = dumO + 3;
+                                    // Reads the WN value up to the next "&". Each "+" is turned
+                                    // into a space before URL unescaping, as in form encoding.
+                                    for (; (dumO < dums.Length) && (dums.Substring(dumO, 1) != "&"); dumO++)
+                                    {
+                                        impL = impL + dums.Substring(dumO, 1).Replace("+", " ");
+                                    }
+                                    impL = Uri.UnescapeDataString(impL);
+                                }
+                                try
+                                {
+                                    // Keys are lower-cased, and the data handler lower-cases
+                                    // WindowName before looking it up. A duplicate key only shows
+                                    // a warning, and the stream is still started below.
+                                    streamNames.Add(impL.ToLower(), dumDir);
+                                    altStreamNames.Add(impL.ToLower(), impLL);
+                                }
+                                catch (Exception ex)
+                                {
+                                    Form1.AutoClosingMessageBox.Show("rowNumber " + DumN.ToString() + 
+                                        ": \"WN=" + impL + "\"\n\nEach Trade-Ideas Alert Must Have a Unique \"WN\" WindowID!\n\n" +
+                                        ex.ToString(), "tiMngr", 25000);
+                                }
+                            }
+                            // Keeps only the part after the first comma as the request. This also
+                            // runs when the name is empty.
+                            dums = dums.Substring(dumo + 1);
+                        }
+
+                        if (!dums.Equals(""))
+                        {
+                            dums = AddPriceFieldToReq(dums);
+                            _streamingAlerts.Add(Connection.StreamingAlertsManager.GetAlerts(dums));
+                            _streamingAlerts[_streamingAlerts.Count - 1].StreamingAlertsData += new StreamingAlertsData(_streamingAlerts_StreamingAlertsData);
+                            _streamingAlerts[_streamingAlerts.Count - 1].StreamingAlertsConfig += new StreamingAlertsConfig(_streamingAlerts_StreamingAlertsConfig);
+                            _streamingAlerts[_streamingAlerts.Count - 1].Start();
+                        }
+                    }
+              }
+            DateTime timeNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, estTimeZoneInfo);
+            string timeS = String.Format("{0:M/dd, H:mm:ss}", timeNow);
+            resultsTextBox.Items.Insert(0, timeS + ": Connecting to Trade-Ideas with " + _streamingAlerts.Count.ToString() + " stream requests!");
+        }
+        
+        private void alertWindowButton_Click(object sender, EventArgs e)
+        {
+            AlertsForm alertform = new AlertsForm();
+            alertform.Show();
+        }
+
+        private void _pingManager_PingUpdate(TimeSpan ping)
+        {
+            if (this.InvokeRequired)
+            {
+                // Feed events can arrive off the UI thread. Each handler calls itself again
+                // through BeginInvoke and returns, so controls are touched only on the UI thread.
+                BeginInvoke(new MethodInvoker(() => _pingManager_PingUpdate(ping))); 
+                return;
+            }
+            pingLabel.Text = "Ping: " + Convert.ToInt32(ping.TotalMilliseconds).ToString() + "ms";
+        }
+
+        private void _LoginManager_AccountStatus(LoginManager source, AccountStatusArgs args)
+        {
+            if (this.InvokeRequired)
+            {
+                BeginInvoke(new MethodInvoker(() => _LoginManager_AccountStatus(source, args) ));
+                return;
+            }
+        }
+
+        private void _ConnectionBase_Preview(ConnectionBase source, PreviewArgs args)
+        {
+            if (this.InvokeRequired) 
+            {
+                BeginInvoke(new MethodInvoker(() => _ConnectionBase_Preview(source, args)));
+                return;
+            }
+            this.messagePreview = 
+            "GoodMessage: " + args.goodMessage.ToString()+Environment.NewLine;
+            if (args.goodMessage)
+            {
+                this.messagePreview =
+                    messagePreview + Encoding.ASCII.GetString(args.messageBody);
+            }
+            // Shows a notice when the server text reports that another session took the account.
+            // The text is checked by its wording.
+            if (this.messagePreview.Contains("another user"))
+            {
+                Form1.AutoClosingMessageBox.Show("Trade-Ideas Disconnected!  [AnotherUser]", "tiMngr", 25000);
+            }
+        }
+
+        private void _ConnectionBase_ConnectionStatusUpdate(ConnectionBase source, ConnectionStatusCallbackArgs args)
+        {
+            if (this.InvokeRequired)
+            {
+                BeginInvoke(new MethodInvoker(() => _ConnectionBase_ConnectionStatusUpdate(source, args)));
+                return;
+            }
+            this.statusLabel.Text = "Status: " + args.message;
+        }
+
+        private void previewTimer_Tick(object sender, EventArgs e)
+        {
+            previewTextBox.Text = this.messagePreview; 
+            if (_connectionMaster == null)
+                return;
+
+            // A zero stamp means no handshake has ever been sent. Otherwise the link counts as
+            // lost when no status message has arrived for 15000 ms, and the handle is sent again.
+            if ((TYMOkayTm == 0) || ((myStopWatch.ElapsedMilliseconds - TYMOkayTm) >= 15000))
+            {
+                TYMOkay = false;
+
+                // Skips the "broken" notice on the very first attempt, because at that point there
+                // was never a link to break.
+                if (TYMOkayTm != 0)
+                {
+                    DateTime timeNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, estTimeZoneInfo);
+                    string timeS = String.Format("{0:M/dd, H:mm:ss}", timeNow);
+                    resultsTextBox.Items.Insert(0, timeS + ": ixtaroPRO Link Broken, attempting to reconnect!");
+                }
+
+                SendTYMHandle(this.Handle);
+            }
+
+            if (!TYMOkay)
+                { resultsTextBox.BackColor = Color.Yellow;; }
+            else
+                { resultsTextBox.BackColor = Color.LightGreen; }
+
+            // The status text box turns green only for a "Good" account with a username set.
+            if (!_connectionMaster.LoginManager.AccountStatus.ToString().Equals("Good") ||
+                (_connectionMaster.LoginManager.Username == null))
+            {
+                previewTextBox.BackColor = Color.Yellow;
+            }
+            else
+            {
+                previewTextBox.BackColor = Color.LightGreen;
+            }
+
+            // truncate recordSet box...
+            while (resultsTextBox.Items.Count > 500)
+            {
+                resultsTextBox.Items.RemoveAt(resultsTextBox.Items.Count - 1);
+            }
+        }
+
+        private void _streamingAlerts_StreamingAlertsConfig(StreamingAlerts source)
+        {
+            if (this.InvokeRequired)
+            {
+                BeginInvoke(new MethodInvoker(() => _streamingAlerts_StreamingAlertsConfig(source)));
+            }
+        }
+
+        /// <summary>
+        /// The first letter and each letter after white space become upper case, and all other
+        /// letters become lower case. Example: "NEW high" becomes "New High". A null value throws,
+        /// and an empty string is returned as is.
+        /// </summary>
+        public static string CapitalizeWords(string value)
+        {
+            if (value == null)
+                throw new ArgumentNullException("value");
+            if (value.Length == 0)
+                return value;
+
+            StringBuilder result = new StringBuilder(value);
+            result[0] = char.ToUpper(result[0]);
+            for (int i = 1; i < result.Length; ++i)
+            {
+                if (char.IsWhiteSpace(result[i - 1]))
+                    result[i] = char.ToUpper(result[i]);
+                else
+                    result[i] = char.ToLower(result[i]);
+            }
+            return result.ToString();
+        }
+
+        private int alertCount;
+        private int messageCount;
+
+        private void _streamingAlerts_StreamingAlertsData(List<RowData> data, StreamingAlerts source)
+        {
+            if (this.InvokeRequired)
+            {
+                BeginInvoke(new MethodInvoker(() => _streamingAlerts_StreamingAlertsData(data, source)));
+                return;
+            }
+
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-us");
+            string wName = source.WindowName.ToLower();
+            string impL = "";
+            string tymL = "";
+            int impN = 0;
+            string impN2;
+
+            // A stream whose name is not in the map gets no direction suffix. After this, the name
+            // is swapped for the user's own alias when one was listed.
+            if (this.streamNames.TryGetValue(wName, out impN))
+            {
+                if (impN > 0)
+                {
+                    impL = "  (PL)";
+                    tymL = "+";
+                }
+                else if (impN < 0)
+                {
+                    impL = "  (PS)";
+                    tymL = "-";
+                }
+            }
+
+            if (this.altStreamNames.TryGetValue(wName, out impN2))
+            {
+                wName = impN2;
+            }
+
+            // Multi-word names become CamelCase without spaces, for example "gap up" becomes
+            // "GapUp". The suffix "+" or "-" is then added, and DrawItem colours rows by it
+            // through "+," and "-,".
+            if (wName.Contains(" "))
+            {
+                wName = (CapitalizeWords(wName)).Replace(" ", "") + tymL;
+            }
+            else
+            {
+                wName = wName + tymL;
+            }
+
+            this.messageCount++;
+            messageCountLabel.Text = "Messages: " + this.messageCount;
+
+            bool impB;
+            string apk, apval;
+            string dumAlert;
+            string dumFields = "";
+            string dumSymbol = "";
+            string dumDesc = "";
+            string dumPrice = "";
+            bool histFlag = false;
+            double v1;
+
+            foreach (RowData UpdatedRow in data)
+            {
+                impB = true;
+
+                dumFields = "";
+                dumSymbol = "";
+                dumDesc = "";
+                dumPrice = "";
+                histFlag = false;
+
+                // One pass collects symbol, price and description. Every key that is not listed in
+                // the switch is added as an extra field.
+                foreach (KeyValuePair<object, object> kvp in ((Dictionary<object, object>)UpdatedRow.Data))
+                {
+                    apk = kvp.Key.ToString();
+                    apval = kvp.Value.ToString();
+                    switch (apk)
+                    {
+                        case "ALT_DESCRIPTION":
+                            break;
+                        case "HISTORICAL":
+                            if (apval.Equals("1"))
+                            {
+                                histFlag = true;
+                                if (!historicalBox.Checked)
+                                {
+                                    impB = false;
+                                }
+                            }
+                            break;
+                        case "EXCHANGE":
+                        case "ID":
+                        case "TIME":
+                        case "TYPE":
+                            break;
+                        case "SYMBOL":
+                            dumSymbol = apval;
+                            break;
+                        case "c_D_Symbol":
+                        case "four_digits":
+                            break;
+                        case "c_Price":
+                            dumPrice = apval;
+                            break;
+                        case "DESCRIPTION":
+                            // A blank description, or one that matches the listed markers, marks
+                            // the row as not shown. Later keys in the same row cannot undo that.
+                            if (apval.Equals("") || apval.Contains(".com") || apval.Contains("DEMO") ||
+                                apval.Contains("Trade-Ideas") || apval.Contains("delayed"))
+                            {
+                                impB = false;
+                            }
+                            if (impB)
+                            {
+                                dumDesc = CapitalizeWords(apval);
+                                dumDesc = dumDesc.Trim(new char[] { ' ', '.' }).Replace("  ", " ");
+                                dumDesc = dumDesc.Replace(": ", ":").Replace(". ", ", ").Replace("'", "");
+                            }
+                            break;
+
+                        default:
+                            // Strips the "c_" prefix. The short names tf, vl and rs get a "ti"
+                            // prefix.
+                            apk = apk.ToLower().Replace("c_", "");
+                            if (apk.Equals("tf") || apk.Equals("vl") || apk.Equals("rs"))
+                            {
+                                apk = "ti"+apk;
+                            }
+
+                            try
+                            {
+                                // Values that are not numeric fall back to 0 and are kept
+                                // unscaled. Large numbers are shortened: 2500000000 becomes
+                                // "2.50B", 3400000 becomes "3.40M", and 25000 becomes "25.00T",
+                                // counted in thousands. Values of 10000 or less stay as they are.
+                                v1 = Convert.ToDouble(apval);
+                            }
+                            catch (Exception)
+                            {
+                                v1 = 0;
+                            }
+
+                            if (v1 > 1000000000)
+                            {
+                                double d1 = v1 / 1000000000;
+                                apval = d1.ToString("0.00")+"B";
+                            }
+                            else if (v1 > 1000000)
+                            {
+                                double d1 = v1 / 1000000;
+                                apval = d1.ToString("0.00") + "M";
+                            }
+                            else if (v1 > 10000)
+                            {
+                                double d1 = v1 / 1000;
+                                apval = d1.ToString("0.00") + "T";
+                            }
+
+                            dumFields = dumFields + ", " + apk + ":" + apval;
+                            break;
+
+                    }
+                }
+
+                // Only a row with symbol, price and description is sent to the companion and
+                // logged. A shown row missing any of these appears only in the list, with a
+                // warning for the first field that is missing.
+                if (impB && !dumSymbol.Equals("") &&
+                    !dumPrice.Equals("") && !dumDesc.Equals(""))
+                {
+                    if (histFlag)
+                    {
+                        dumDesc = "HISTORICAL; " + dumDesc;
+                    }
+                    DateTime timeNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, estTimeZoneInfo);
+                    string timeS = String.Format("{0:M/dd, H:mm:ss}", timeNow);
+                    dumAlert = dumSymbol + " (" + timeS + ", " + dumPrice + "): " + "API; " + wName + ", " + dumDesc + dumFields + impL;
+                    resultsTextBox.Items.Insert(0, dumAlert + "  [" + source.WindowName.ToString() + "]");
+                    // Forwarding happens only while the link is up. Alerts that arrive while it is
+                    // down are not queued.
+                    if (TYMOkay)
+                    {
+                        SendTYMRequest("ALRT," + dumAlert);
+                    }
+                    if (logAlertsBox.Checked)
+                    {
+                        string dateS = String.Format("{0:yyyyMMdd}", timeNow);
+                        // Creates one log file per Eastern-time day. The folder must already
+                        // exist, because AppendAllText does not create it.
+                        System.IO.File.AppendAllText(@"\tymdata\logfiles\api" + dateS + ".log", dumAlert + Environment.NewLine, Encoding.ASCII);
+                    }
+                    alertCount++;
+                    alertCountLabel.Text = "Alerts: " + alertCount;
+                }
+                else if (impB)
+                {
+                    DateTime timeNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, estTimeZoneInfo);
+                    string timeS = String.Format("{0:M/dd, H:mm:ss}", timeNow);
+                    string dumSpecial = "";
+
+                    if (dumSymbol.Equals("")) 
+                    {
+                        dumSpecial = "WARNING, NO SYMBOL: ";
+                        dumSymbol = "???";
+                    }
+                    else if (dumPrice.Equals("")) 
+                    { 
+                        dumSpecial = "WARNING, NO PRICE: ";
+                        dumPrice = "???.??";
+                    }
+                    else if (dumDesc.Equals(""))
+                    { 
+                        dumSpecial = "WARNING, NO DESCRIPTION: ";
+                        dumDesc = "???";
+                    }
+
+                    dumAlert = dumSpecial + dumSymbol + " (" + timeS + ", " + dumPrice + "): " + "API; " + wName + ", " + dumDesc + dumFields + impL;
+                    dumAlert = dumAlert + "  [" + source.WindowName.ToString() + "]";
+                    resultsTextBox.Items.Insert(0, dumAlert);
+                }
+            }
+        }
+
+        private void usernameTextBox_TextChanged(object sender, EventArgs e)
+        {
+            userInfoChanged = true;
+        }
+
+        private void passwordTextBox_TextChanged(object sender, EventArgs e)
+        {
+            userInfoChanged = true;
+        }
+
+        private void textBox1_TextChanged(object sender, EventArgs e)
+        {
+            userInfoChanged = true;
+        }
+
+        private void Form1_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            SaveSettings();
+        }
+
+        private void Form1_Move(object sender, EventArgs e)
+        {
+            if ( this.Visible )
+                userInfoChanged = true;
+        }
+
+        private void Form1_Activated(object sender, EventArgs e)
+        {
+            // Settings are read on the first activation only. Clearing the flag at the end undoes
+            // the changes that the TextChanged and Move handlers record while the fields are
+            // filled in.
+            if (!getSettings)
+            { return; }
+            getSettings = false;
+
+            bool firstWavList = false;
+            
+            if (System.IO.File.Exists(@"\tymdata\tiMngr.cfg"))
+            {
+                string[] DumInit = System.IO.File.ReadAllLines(@"\tymdata\tiMngr.cfg", Encoding.ASCII);
+
+                foreach (string impInit in DumInit)
+                {
+                    // Keys are matched without regard to case, but values are taken from the
+                    // original line so that case is kept. Only the first "=" splits key from
+                    // value.
+                    string dumInit = impInit.ToLower();
+                    int equalidx = dumInit.IndexOf('=');
+
+                    if (dumInit.StartsWith("userid="))
+                    {
+                        usernameTextBox.Text = impInit.Substring(equalidx + 1);
+                    }
+                    
+                    if (dumInit.StartsWith("pwrd="))
+                    {
+                        passwordTextBox.Text = impInit.Substring(equalidx + 1);
+                    }
+
+                    if (dumInit.StartsWith("wintop="))
+                    {
+                        this.Top = Convert.ToInt32(impInit.Substring(equalidx + 1));
+                    }
+
+                    if (dumInit.StartsWith("winleft="))
+                    {
+                        this.Left = Convert.ToInt32(impInit.Substring(equalidx + 1));
+                    }
+
+                    if (dumInit.StartsWith("winwidth="))
+                    {
+                        this.Width = Convert.ToInt32(impInit.Substring(equalidx + 1));
+                    }
+
+                    if (dumInit.StartsWith("logalerts="))
+                    {
+                        if (impInit.Substring(equalidx + 1).Equals("1"))
+                            logAlertsBox.Checked = true;
+                        else
+                            logAlertsBox.Checked = false;
+                    }
+                    else
+                    if (dumInit.StartsWith("alert="))
+                    {
+                        // The first "alert=" entry clears the list built into the form. Later
+                        // entries are appended after it.
+                        if (!firstWavList)
+                        {
+                            textBox1.Text = "";
+                        }
+                        firstWavList = true;
+                        textBox1.Text = textBox1.Text + impInit.Substring(equalidx + 1) + Environment.NewLine;
+                    }
+                }
+                userInfoChanged = false;
+            }
+        }
+
+        private void stopBtn_Click(object sender, EventArgs e)
+        {
+            if (_connectionMaster.LoginManager.AccountStatus.ToString().Equals("Good"))
+            {
+                DateTime timeNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, estTimeZoneInfo);
+                string timeS = String.Format("{0:M/dd, H:mm:ss}", timeNow);
+                resultsTextBox.Items.Insert(0, timeS + ": Closing Connection to Trade-Ideas");
+                this.statusLabel.Text = "Status: STOPPED";
+
+                if (_streamingAlerts != null)
+                {
+                    foreach (StreamingAlerts sa in _streamingAlerts)
+                    {
+                        sa.Stop();
+                    }
+                }
+                _streamingAlerts.Clear();
+
+                _connectionMaster.LoginManager.LogOut();
+            }
+        }
+
+        private void resultsTextBox_MouseDoubleClick(object sender, MouseEventArgs e)
+        {
+            if( resultsTextBox.SelectedItem != null)
+                MessageBox.Show(resultsTextBox.SelectedItem.ToString().Replace("  [","\n\nstreamWindowName = [") );
+        }
+
+        private void resultsTextBox_DrawItem(object sender, DrawItemEventArgs e)
+        {
+            if (e.Index == -1)
+                return;
+            // Define text colors and drawing brushes
+            Brush myBrush = Brushes.Black;
+            Font drawFont;
+            // The row is painted with the list's current back colour, which follows the link
+            // state, yellow or green.
+            e.Graphics.FillRectangle(new SolidBrush(resultsTextBox.BackColor), e.Bounds);
+
+            // Draw Item       
+            if (resultsTextBox.Items[e.Index].ToString().Contains("+,"))
+            {
+                myBrush = Brushes.Green;
+                drawFont = new Font(e.Font, FontStyle.Bold);
+            }
+            else if (resultsTextBox.Items[e.Index].ToString().Contains("-,"))
+            {
+                myBrush = Brushes.Red;
+                drawFont = new Font(e.Font, FontStyle.Bold);
+            }
+            else if (resultsTextBox.Items[e.Index].ToString().Contains(" ["))
+            {
+                myBrush = Brushes.Navy;
+                drawFont = e.Font;
+            }
+            else
+            {
+                myBrush = Brushes.Black;
+                drawFont = e.Font;
+            }
+            e.Graphics.DrawString(resultsTextBox.Items[e.Index].ToString(), drawFont, myBrush, e.Bounds, StringFormat.GenericDefault);
+
+            // If the ListBox has focus, draw a focus rectangle around the selected item.
+            if ((e.State & DrawItemState.Selected) != 0)
+            {
+                ControlPaint.DrawFocusRectangle(e.Graphics, e.Bounds);
+            }
+        }
+
+        private void logAlertsBox_CheckedChanged(object sender, EventArgs e)
+        {
+            userInfoChanged = true;
+        }
+
+        /**
+         * MessageBox that close automatically after a number of milliseconds.
+         **/
+        public class AutoClosingMessageBox
+        {
+            const int WM_CLOSE = 0x10;
+            System.Threading.Timer _timeoutTimer;
+            string _caption;
+            [DllImport("user32.dll", SetLastError = true)]
+            static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
+            [DllImport("user32.dll", CharSet = CharSet.Auto)]
+            static extern IntPtr SendMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam);
+
+            /// <summary>
+            /// MessageBox.Show blocks, so the timer closes the box from another thread. It finds
+            /// the box by caption, which means another window with the same caption could be closed
+            /// instead.
+            /// </summary>
+            AutoClosingMessageBox(string text, string caption, int timeout)
+            {
+                _caption = caption;
+                _timeoutTimer = new System.Threading.Timer(OnTimerElapsed,
+                    null, timeout, System.Threading.Timeout.Infinite);
+                MessageBox.Show(text, caption);
+            }
+
+            public static void Show(string text, string caption, int timeout)
+            {
+                new AutoClosingMessageBox(text, caption, timeout);
+            }
+
+            void OnTimerElapsed(object state)
+            {
+                IntPtr mbWnd = FindWindow(null, _caption);
+                if (mbWnd != IntPtr.Zero)
+                    SendMessage(mbWnd, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
+                _timeoutTimer.Dispose();
+            }
+        }
+
+        private Assembly currentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
+        {
+            Assembly assembly = null;
+            string asm_path = "";
+
+            // Only zlib is looked up, first under \tymdata, then in the working folder. Any other
+            // unresolved assembly shows an error and exits the application.
+            if (assembly == null && args.Name.Contains("zlib"))
+            {
+                asm_path = @"\tymdata\zlib-ti.net.dll";
+                try
+                {
+                    assembly = Assembly.LoadFrom(asm_path);
+                }
+                catch {; }
+            }
+
+            if (assembly == null && args.Name.Contains("zlib"))
+            {
+                asm_path = @".\zlib-ti.net.dll";
+                try
+                {
+                    assembly = Assembly.LoadFrom(asm_path);
+                }
+                catch {; }
+            }
+
+            if (assembly == null)
+            {
+                if (!asm_path.Equals(""))
+                { asm_path = " \"" + asm_path + "\""; }
+
+                MessageBox.Show("tiMngr: Cannot Find Required .NET Assembly"+asm_path+"!\n\n[" + args.Name + "]");
+                Application.Exit();
+                return null;
+            }
+            return assembly;
+        }
+    }
+}
