@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace tiMngr
+{
+    public class AlertsForm : Form
+    {
+    }
+}

@@ -1,0 +1,29 @@
+# Sourced by test.sh and the start scripts. As root, installs what this machine lacks (Mono, Xvfb,
+# openbox and, for the tests, xdotool, through apt-get), then sets up what the code needs under Mono on Linux: backslash paths
+# (MONO_IOMAP), the Windows zone id "Eastern Standard Time" as a file in the zone folder, and an
+# Xvfb display when DISPLAY is unset, with a window manager (openbox) so that windows get activated.
+need=()
+command -v mono >/dev/null 2>&1 || need+=(mono-devel)
+command -v Xvfb >/dev/null 2>&1 || need+=(xvfb)
+command -v openbox >/dev/null 2>&1 || need+=(openbox)
+command -v xdotool >/dev/null 2>&1 || need+=(xdotool)
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+
+zone="/usr/share/zoneinfo/Eastern Standard Time"
+[ -e "$zone" ] || ln -s America/New_York "$zone"
+
+export MONO_IOMAP=all
+
+if [ -z "${DISPLAY:-}" ]; then
+  export DISPLAY=:87
+  if [ ! -e /tmp/.X11-unix/X87 ]; then
+    Xvfb :87 -screen 0 1024x768x24 -nolisten tcp >/dev/null 2>&1 &
+    XVFB_PID=$!
+    for _ in $(seq 50); do [ -e /tmp/.X11-unix/X87 ] && break; sleep 0.1; done
+    openbox >/dev/null 2>&1 &
+    OPENBOX_PID=$!
+  fi
+fi
