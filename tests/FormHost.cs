@@ -9,63 +9,66 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Runs a form on its own UI thread with a message loop, as a program does, and lets a test run
-    /// code on that thread.
+    /// A UI thread with a message loop, as a program has, on which a test runs code. Mono's
+    /// Windows Forms can't end a loop without a main form, so such a thread is shared and lives
+    /// as long as the tests.
     /// </summary>
-    public sealed class FormHost<T> : IDisposable where T : Form
+    public class UiThread : IDisposable
     {
-        public T Form;
+        protected Control Marshal;
         private readonly Thread _thread;
 
-        public FormHost(Func<T> create)
+        public UiThread() : this(() => { var c = new Control(); c.CreateControl(); return c; }, false)
         {
-            var shown = new ManualResetEvent(false);
+        }
+
+        protected UiThread(Func<Control> create, bool runAsMainForm)
+        {
+            var ready = new ManualResetEvent(false);
             Exception failed = null;
             _thread = new Thread(() =>
             {
                 try
                 {
-                    Form = create();
-                    Form.Shown += (s, e) => shown.Set();
-                    Application.Run(Form);
+                    Marshal = create();
+                    if (runAsMainForm)
+                    {
+                        ((Form)Marshal).Shown += (s, e) => ready.Set();
+                        Application.Run((Form)Marshal);
+                    }
+                    else
+                    {
+                        ready.Set();
+                        Application.Run();
+                    }
                 }
                 catch (Exception ex)
                 {
                     failed = ex;
-                    shown.Set();
+                    ready.Set();
                 }
             });
             _thread.SetApartmentState(ApartmentState.STA);
             _thread.IsBackground = true;
             _thread.Start();
-            Assert.True(shown.WaitOne(20000), "the form did not show");
+            Assert.True(ready.WaitOne(20000), "the UI thread did not start");
             Assert.Null(failed);
         }
 
         public R Do<R>(Func<R> f)
         {
-            return (R)Form.Invoke(f);
+            return (R)Marshal.Invoke(f);
         }
 
         public void Do(Action a)
         {
-            Form.Invoke(a);
+            Marshal.Invoke(a);
         }
 
         /// <summary>Starts an action that may open a modal box, without waiting for it.</summary>
         public void Post(Action a)
         {
-            Form.BeginInvoke(a);
-        }
-
-        public V Field<V>(string name)
-        {
-            return Do(() => (V)Form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).GetValue(Form));
-        }
-
-        public void Call(string method, params object[] args)
-        {
-            Do(() => Form.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, args));
+            Marshal.BeginInvoke(a);
         }
 
         /// <summary>Waits for a condition checked on the UI thread.</summary>
@@ -74,14 +77,19 @@ namespace Tests
             var until = DateTime.UtcNow.AddMilliseconds(ms);
             while (!Do(condition))
             {
-                Assert.True(DateTime.UtcNow < until, "timed out waiting on the form");
+                Assert.True(DateTime.UtcNow < until, "timed out waiting on the UI");
                 Thread.Sleep(50);
             }
         }
 
+        public static V Field<V>(object o, string name)
+        {
+            return (V)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).GetValue(o);
+        }
+
         /// <summary>
-        /// Waits for a message box that the form opened, closes it as a user would, and returns
-        /// its text.
+        /// Waits for a message box to open, closes it as a user would, and returns its text; null
+        /// when none opened in time.
         /// </summary>
         public string CloseMessageBox(int ms = 10000)
         {
@@ -94,24 +102,47 @@ namespace Tests
                     {
                         if (f.GetType().Name == "MessageBoxForm" && f.Visible)
                         {
-                            string t = (string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
                             f.Close();
-                            return t;
+                            return Field<string>(f, "msgbox_text");
                         }
                     }
                     return null;
                 });
-                if (text != null)
+                if (text != null || DateTime.UtcNow >= until)
                     return text;
-                Assert.True(DateTime.UtcNow < until, "no message box opened");
                 Thread.Sleep(50);
             }
         }
 
-        public void Dispose()
+        public virtual void Dispose()
+        {
+            _thread.Join(10000);
+        }
+    }
+
+    /// <summary>Runs a form as a program's main window on its own UI thread.</summary>
+    public sealed class FormHost<T> : UiThread where T : Form
+    {
+        public FormHost(Func<T> create) : base(create, true)
+        {
+        }
+
+        public T Form { get { return (T)Marshal; } }
+
+        public V Field<V>(string name)
+        {
+            return Do(() => Field<V>(Form, name));
+        }
+
+        public void Call(string method, params object[] args)
+        {
+            Do(() => Form.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, args));
+        }
+
+        public override void Dispose()
         {
             try { Do(() => Form.Close()); } catch (Exception) { }
-            _thread.Join(10000);
+            base.Dispose();
         }
     }
 }
