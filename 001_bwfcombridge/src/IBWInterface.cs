@@ -2,8 +2,8 @@ using System;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
-using Blackwood;
-using Messages;
+using Blackwood.Framework;
+using Pacmid.Messages;
 
 namespace bwf_com_bridge
 {

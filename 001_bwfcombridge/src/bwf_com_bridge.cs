@@ -18,12 +18,6 @@ using System.Globalization;
 
 namespace bwf_com_bridge
 {
-    interface IBWInterface
-    {
-        int PerformAddition(int a, int b);
-        int PerformDeletion(int a, int b);
-    }
-
     [Guid("9543B4F6-3769-47b4-BEAB-6904D64FD33B"),
     ComVisible(true)]
     public partial class bwf_com_bridgeClass : IBWInterface
@@ -569,6 +563,7 @@ namespace bwf_com_bridge
             {
                 m_Session.OnMarketDataClientPortalConnectionChange2 += new BWSession.ClientPortalConnectionChangeHandler2(OnMarketDataClientPortalConnectionChange);
                 m_Session.OnOrdersClientPortalConnectionChange2 += new BWSession.ClientPortalConnectionChangeHandler2(OnOrderClientPortalConnectionChange);
+                m_Session.OnOrdersClientCBWMessage += new BWSession.DefaultMessageHandler(OnOrderClientCBWMessage);
                 m_Session.OnTimeMessage3 += new BWSession.TimeMessageHandler3(OnTimeMessage);
                 m_Session.OnInstantMessage += new BWSession.InstantMessageHandler(OnInstantMessage);
                 m_Session.OnAccountMessage3 += new BWSession.AccountMessageHandler3(bwAccountHandler);
@@ -691,6 +686,12 @@ namespace bwf_com_bridge
                 {
                     OrderServerConnected = true;
                     pingtime = (uint)Environment.TickCount;
+                    if (isLogin)
+                    {
+                        m_dwUserId = session.UserID;
+                        m_dwAccount = session.AccountID;
+                        AccountID = session.AccountName;
+                    }
                     lock (mydtalock)
                     {
                         myData = myData + "~CONNECTED,ORDRSRVR|";
@@ -985,6 +986,11 @@ namespace bwf_com_bridge
             {
                 lData = (assetdata)mySymbolMap[o.ToString()];
                 lData.NewInside = false;
+                MsgLevel1 inside = lData.InsideQuote;
+                int TickVal = (int)inside.Tick.Value;
+                if (TickVal < 0)
+                    TickVal = 0;
+                AddEvent('I', lData.symbol, "", (float)inside.Bid.Value, (int)inside.BidSize, (float)inside.Ask.Value, (int)inside.AskSize, (byte)TickVal, 0);
             }
             NewInsideL1s.Clear();
         }
@@ -1665,9 +1671,8 @@ namespace bwf_com_bridge
             if (passive == true)
             {
                 // The 0x0008 attribute is added only for a passive SDOT limit order with the
-                // default timeout and a size of at most 1099. OrderSize has not been assigned yet
-                // at this point, so the size check reads the value the MsgOrder was created with.
-                if (dstS == "SDOT" && (OrderType)order.OrderType == OrderType.LIMIT && (int)order.Timeout == 99999 && (int)order.OrderSize <= 1099)
+                // default timeout and a size of at most 1099.
+                if (dstS == "SDOT" && (OrderType)order.OrderType == OrderType.LIMIT && (int)order.Timeout == 99999 && szI <= 1099)
                 {
                     order.Attributes |= 0x0008;
                 }
@@ -1836,8 +1841,8 @@ namespace bwf_com_bridge
             // inserted at index 0.
             for (int i = 0; i < LocateStockRefs.Count; i++)
             {
-                MsgReject ls = (MsgReject)LocateStockRefs[i];
-                if ((string)ls.Symbol == symb && ls.RejSize == qty && (double)ls.Price == prc)
+                BWOrder ls = (BWOrder)LocateStockRefs[i];
+                if ((string)ls.Symbol == symb && ls.Size == qty && (float)ls.LimitPrice == prc)
                 {
                     rtnVal = (string)ls.OrderRef;
                     LocateStockRefs.RemoveAt(i);
