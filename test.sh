@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 . scripts/mono-env.sh
-trap 'kill ${OPENBOX_PID:-} ${XVFB_PID:-} 2>/dev/null; true' EXIT
+trap '[ -z "${XVFB_PID:-}" ] || kill ${OPENBOX_PID:-} "$XVFB_PID" 2>/dev/null || true' EXIT
 
 dotnet build ixtaroPRO.sln -nologo -v q
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
