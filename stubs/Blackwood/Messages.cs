@@ -35,11 +35,9 @@ namespace Pacmid.Messages
     public class MsgImbalance : Message
     {
         public MsgImbalance() { Type = CS_MESSAGE.CBW_IMBALANCE; }
-
-        public string Symbol;
     }
 
-    public class MsgTime { public long Time; }
+    public class MsgTime { }
 
     public class MsgAccount
     {
@@ -104,7 +102,6 @@ namespace Pacmid.Messages
 
     public class MsgInfo
     {
-        public string Symbol;
         public SECURITY_EXCHANGE Exchange;
     }
 

@@ -142,8 +142,6 @@ namespace NinjaTrader.Data
     public class Bars
     {
         public BarsData BarsData;
-        public PeriodType PeriodType;
-        public int Period;
         public MarketDepth MarketDepth = new MarketDepth();
     }
 }
@@ -196,7 +194,7 @@ namespace NinjaTrader.Strategy
         /// chart instrument's exchange.</summary>
         protected void Add(string instrumentName, PeriodType periodType, int period)
         {
-            bars.Add(new Bars { BarsData = new BarsData { Instrument = new Instrument(instrumentName, bars[0].BarsData.Instrument.Exchange) }, PeriodType = periodType, Period = period });
+            bars.Add(new Bars { BarsData = new BarsData { Instrument = new Instrument(instrumentName, bars[0].BarsData.Instrument.Exchange) } });
         }
 
         public Order SubmitOrder(int barsInProgressIndex, OrderAction orderAction, OrderType orderType, int quantity, double limitPrice, double stopPrice, string ocoId, string signalName)
@@ -214,7 +212,7 @@ namespace NinjaTrader.Strategy
         public void Start(string chartInstrument, string exchange)
         {
             bars.Clear();
-            bars.Add(new Bars { BarsData = new BarsData { Instrument = new Instrument(chartInstrument, exchange) }, PeriodType = PeriodType.Minute, Period = 1 });
+            bars.Add(new Bars { BarsData = new BarsData { Instrument = new Instrument(chartInstrument, exchange) } });
             barsInProgress = 0;
             Initialize();
             OnStartUp();
