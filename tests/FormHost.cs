@@ -13,10 +13,10 @@ namespace Tests
     /// Windows Forms can't end a loop without a main form, so such a thread is shared and lives
     /// as long as the tests.
     /// </summary>
-    public class UiThread : IDisposable
+    public class UiThread
     {
         protected Control Marshal;
-        private readonly Thread _thread;
+        protected readonly Thread _thread;
 
         public UiThread() : this(() => { var c = new Control(); c.CreateControl(); return c; }, false)
         {
@@ -113,15 +113,10 @@ namespace Tests
                 Thread.Sleep(50);
             }
         }
-
-        public virtual void Dispose()
-        {
-            _thread.Join(10000);
-        }
     }
 
     /// <summary>Runs a form as a program's main window on its own UI thread.</summary>
-    public sealed class FormHost<T> : UiThread where T : Form
+    public sealed class FormHost<T> : UiThread, IDisposable where T : Form
     {
         public FormHost(Func<T> create) : base(create, true)
         {
@@ -139,10 +134,11 @@ namespace Tests
             Do(() => Form.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, args));
         }
 
-        public override void Dispose()
+        /// <summary>Closes the form, which ends its message loop and thread.</summary>
+        public void Dispose()
         {
             try { Do(() => Form.Close()); } catch (Exception) { }
-            base.Dispose();
+            _thread.Join(10000);
         }
     }
 }
