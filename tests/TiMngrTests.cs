@@ -119,7 +119,8 @@ namespace Tests
             Open();
             host.WaitFor(() => Control<TextBox>("usernameTextBox").Text == "Trader1");
             Assert.Equal("Secret", host.Do(() => Control<TextBox>("passwordTextBox").Text));
-            Assert.Equal(500, host.Do(() => host.Form.Width));
+            // The X server may report the form's first size after the width is set; it settles on the set one.
+            host.WaitFor(() => host.Form.Width == 500);
             Assert.True(host.Do(() => Control<CheckBox>("logAlertsBox").Checked));
             Assert.Equal("+Gap,WN=Gap+Up&show0=Symbol\r\nLow,WN=Lows&show0=Symbol\r\n", host.Do(() => Control<TextBox>("textBox1").Text).Replace(Environment.NewLine, "\r\n"));
 
