@@ -16,7 +16,7 @@ namespace Tests
     public unsafe class BridgeTests
     {
         static readonly int RecordSize = Marshal.SizeOf(typeof(bwf_com_bridgeClass.dllrec));
-        readonly byte[] buffer = new byte[250000 + 9999 * 32];
+        readonly byte[] buffer = new byte[250000 + 9999 * RecordSize];
         IBWInterface bridge = new bwf_com_bridgeClass();
         BWSession session;
         string data = "";
