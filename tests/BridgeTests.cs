@@ -96,13 +96,21 @@ namespace Tests
 
         MsgOrder WaitOrder(int count)
         {
+            return WaitItem(session.SentOrders, count, "no order reached the session");
+        }
+
+        // The stand-in adds to its lists on the bridge's timer thread, under each list's lock.
+        static T WaitItem<T>(List<T> list, int count, string failure)
+        {
             var until = DateTime.UtcNow.AddSeconds(3);
-            while (session.SentOrders.Count < count)
+            while (true)
             {
-                Assert.True(DateTime.UtcNow < until, "no order reached the session");
+                lock (list)
+                    if (list.Count >= count)
+                        return list[count - 1];
+                Assert.True(DateTime.UtcNow < until, failure);
                 Thread.Sleep(20);
             }
-            return session.SentOrders[count - 1];
         }
 
         static MsgLevel2 Quote(string symbol, FeedId feed, double bid, int bidSize, double ask, int askSize, string mm = "")
@@ -276,13 +284,7 @@ namespace Tests
             Assert.Equal(-2, bridge.bwcxlorder(900));
             session.RaiseOrderMessage(reported);
             Assert.Equal(0, bridge.bwcxlorder(900));
-            var until = DateTime.UtcNow.AddSeconds(3);
-            while (session.CancelledOrders.Count == 0)
-            {
-                Assert.True(DateTime.UtcNow < until, "the cancel did not reach the session");
-                Thread.Sleep(20);
-            }
-            Assert.Same(reported, session.CancelledOrders[0]);
+            Assert.Same(reported, WaitItem(session.CancelledOrders, 1, "the cancel did not reach the session"));
 
             session.RaiseRawOrderMessage(new MsgOrderStatus { OrderID = 900, Symbol = "MSFT", Status = "OPEN" });
             session.RaiseRejectMessage(new MsgReject { OrderID = 900, Symbol = "MSFT", RejectReason = "TOO LATE" });
@@ -309,7 +311,8 @@ namespace Tests
             session.RaiseAccountMessage(account);
             session.RaiseAccountMessage(account);
             session.RaisePositionMessage(new MsgPosition { Symbol = "MSFT", PosSize = 100, Price = 10.5 });
-            session.RaiseAdminMessage(new MsgRisk { UserID = 42, MaxOrderSize = 1000 });
+            session.RaiseAdminMessage(new MsgRisk { UserID = 42, MaxOrderSize = 1000, MaxPositionSize = 5000, MaxGrossLoss = 1500, MaxNetLoss = 1000.5, MaxOpenOrders = 20,
+                MaxNumberPositions = 10, CanTrade = 1, ShortRule = true, ShortMultiplier = 1.5, Balance = 25000.75, BalanceMultiplier = 4 });
             session.RaiseInstantMessage("hello");
             session.RaiseHighLow(new MsgHighLow { Symbol = "MSFT", High = 10.75 });
             session.RaiseNewsHeadline(new MsgNewsHeadline { Symbol = "MSFT", Headline = "Earnings" });
@@ -319,7 +322,7 @@ namespace Tests
             Assert.Equal(2, text.Split(new[] { "~ACCUPD" }, StringSplitOptions.None).Length - 1);
             Assert.Equal(1, text.Split(new[] { "~ROUTES" }, StringSplitOptions.None).Length - 1);
             Assert.Contains("~POS,MSFT,100,10.5000|", text);
-            Assert.Contains("~RISK,ID=42,MOS=1000,", text);
+            Assert.Contains("~RISK,ID=42,MOS=1000,MPS=5000,MGL=1500.00,MNL=1000.50,MOO=20,MP=10,CT=1,SR=1,SM=1.50,B=25000.75,BM=4.00|", text);
             Assert.Contains("~MSG,30=hello|", text);
             Assert.Contains("~HL,MSFT,+10.75|", text);
             Assert.Contains("~NEWS,MSFT,Earnings|", text);

@@ -34,8 +34,9 @@ static unsafe class Program
         Console.WriteLine("bwsndorder = " + bridge.bwsndorder(symbol + "|BUY|LMT||DAY|10.5|100|ARCA|7|"));
         Thread.Sleep(500);
         BWSession session = Session(bridge);
-        foreach (MsgOrder o in session.SentOrders)
-            Console.WriteLine("server got order " + o.OrderRef + ": " + (OrderSide)o.Side + " " + o.OrderSize + " " + o.Symbol + " " + (OrderType)o.OrderType + " " + o.Price + " on " + o.MarketMaker);
+        lock (session.SentOrders)
+            foreach (MsgOrder o in session.SentOrders)
+                Console.WriteLine("server got order " + o.OrderRef + ": " + (OrderSide)o.Side + " " + o.OrderSize + " " + o.Symbol + " " + (OrderType)o.OrderType + " " + o.Price + " on " + o.MarketMaker);
         session.RaiseExecutionMessage(new MsgExecution { OrderID = 1001, OrderRef = "#7", Symbol = symbol, ExecSize = 100, Price = 10.5 });
         PrintData(bridge);
 

@@ -1801,7 +1801,7 @@ namespace bwf_com_bridge
                         MsgRisk level2Quote = (object)msg as MsgRisk;
                         if (level2Quote != null)
                         {
-                            String risk = string.Format("ID={0:d},MOS={1:d},MPS={2:d},MGL={3:f2},MNL={4:f2},MOO={5:d},MP={6:d},CT={7:d},SR={8:d},SM={9:2f},B={10:2f},BM={11:2f}",
+                            String risk = string.Format("ID={0:d},MOS={1:d},MPS={2:d},MGL={3:f2},MNL={4:f2},MOO={5:d},MP={6:d},CT={7:d},SR={8:d},SM={9:f2},B={10:f2},BM={11:f2}",
                                 level2Quote.UserID, level2Quote.MaxOrderSize, level2Quote.MaxPositionSize, level2Quote.MaxGrossLoss, level2Quote.MaxNetLoss,
                                 level2Quote.MaxOpenOrders, level2Quote.MaxNumberPositions, level2Quote.CanTrade, (level2Quote.ShortRule.Value ? 1 : 0), level2Quote.ShortMultiplier,
                                 level2Quote.Balance, level2Quote.BalanceMultiplier);

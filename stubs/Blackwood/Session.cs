@@ -184,6 +184,7 @@ namespace Blackwood.Framework
 
         public string MarketDataServer, OrderServer;
         public bool MarketDataConnected, OrdersConnected;
+        /// <summary>What SendOrder and CancelOrder were handed, added under each list's lock.</summary>
         public readonly List<MsgOrder> SentOrders = new List<MsgOrder>();
         public readonly List<BWOrder> CancelledOrders = new List<BWOrder>();
 
@@ -224,9 +225,9 @@ namespace Blackwood.Framework
             }
         }
 
-        public void SendOrder(MsgOrder order) { SentOrders.Add(order); }
+        public void SendOrder(MsgOrder order) { lock (SentOrders) SentOrders.Add(order); }
 
-        public void CancelOrder(BWOrder order) { CancelledOrders.Add(order); }
+        public void CancelOrder(BWOrder order) { lock (CancelledOrders) CancelledOrders.Add(order); }
 
         public void AddAdminTrader(int id, MsgAdminAccessDataWithEq.AdminItem item) { adminTraders[id] = item; }
 
