@@ -1,8 +1,10 @@
 using System;
 using System.Collections;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using NinjaTrader.Cbi;
@@ -214,6 +216,41 @@ namespace Tests
             // A position on another account is not this button's.
             ui.Do(() => Control<ComboBox>("acctBox").Text = "Acct2");
             ui.WaitFor(() => flat.Text == "FLAT");
+        }
+
+        [Fact]
+        public void ExampleHostPositionLinesSetTheAccountsPositions()
+        {
+            Start(7310);
+            Account sim = Globals.Accounts[1];
+            Button flat = Control<Button>("button_FILL");
+            MethodInfo hand = Type.GetType("Program, ZallaLiaHost").GetMethod("Hand", BindingFlags.NonPublic | BindingFlags.Static);
+            var errors = new StringWriter();
+            Console.SetError(errors);
+            try
+            {
+                Action<string> line = l => ui.Do(() => hand.Invoke(null, new object[] { strategy, l }));
+                line("position,Sim101,ES 09-16,Long,2,2100.5");
+                ui.WaitFor(() => flat.Text == "FLAT +2");
+                line("position,Sim101,ES 09-16,Short,3,2101");
+                ui.WaitFor(() => flat.Text == "FLAT -3");
+                ui.Do(() => flat.PerformClick());
+                Assert.Equal(OrderAction.BuyToCover, strategy.Orders.Single().OrderAction);
+                Assert.Equal(3, strategy.Orders[0].Quantity);
+
+                // A bad line changes nothing; Flat removes the position.
+                line("position,Nobody,ES 09-16,Long,1,1");
+                line("position,Sim101,ES 09-16,Long,one,1");
+                Assert.Equal(MarketPosition.Short, sim.Positions.Single().MarketPosition);
+                Assert.Equal("bad event line: position,Nobody,ES 09-16,Long,1,1\nbad event line: position,Sim101,ES 09-16,Long,one,1\n", errors.ToString().Replace("\r", ""));
+                line("position,Sim101,ES 09-16,Flat,0,0");
+                ui.WaitFor(() => flat.Text == "FLAT");
+                Assert.Empty(sim.Positions);
+            }
+            finally
+            {
+                Console.SetError(new StreamWriter(Console.OpenStandardError()) { AutoFlush = true });
+            }
         }
 
         [Fact]

@@ -4,7 +4,9 @@
 //   depth,<instrument>,<Bid|Ask>,<Insert|Update|Remove>,<position>,<price>,<volume>
 //   last,<instrument>,<price>,<volume>
 //   status,<order status>,<price status>      (Connected, ConnectionLost, Disconnected, ...)
-// where <instrument> is NinjaTrader's name, e.g. "ES 09-16".
+//   position,<account>,<instrument>,<Long|Short|Flat>,<quantity>,<average price>
+// where <instrument> is NinjaTrader's name, e.g. "ES 09-16". A position takes the place of the one
+// the account held in that instrument; Flat removes it.
 using System;
 using System.Globalization;
 using System.Threading;
@@ -63,6 +65,17 @@ static class Program
                     break;
                 case "status":
                     strategy.SendConnectionStatus(Parse<ConnectionStatus>(f[1]), Parse<ConnectionStatus>(f[2]));
+                    break;
+                case "position":
+                    Account account = Globals.Accounts.Find(a => a.Name == f[1]);
+                    MarketPosition side = Parse<MarketPosition>(f[3]);
+                    int quantity = int.Parse(f[4]);
+                    double price = double.Parse(f[5], CultureInfo.InvariantCulture);
+                    if (account == null)
+                        throw new ArgumentException("no account " + f[1]);
+                    account.Positions.RemoveAll(p => p.Instrument.FullName == f[2]);
+                    if (side != MarketPosition.Flat)
+                        account.Positions.Add(new Position(account, new Instrument(f[2], strategy.BarsArray[0].BarsData.Instrument.Exchange), side, quantity, price));
                     break;
                 default:
                     Console.Error.WriteLine("unknown event: " + line);
