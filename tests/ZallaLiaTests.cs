@@ -225,6 +225,7 @@ namespace Tests
             Account sim = Globals.Accounts[1];
             Button flat = Control<Button>("button_FILL");
             MethodInfo hand = Type.GetType("Program, ZallaLiaHost").GetMethod("Hand", BindingFlags.NonPublic | BindingFlags.Static);
+            TextWriter stderr = Console.Error;
             var errors = new StringWriter();
             Console.SetError(errors);
             try
@@ -249,7 +250,7 @@ namespace Tests
             }
             finally
             {
-                Console.SetError(new StreamWriter(Console.OpenStandardError()) { AutoFlush = true });
+                Console.SetError(stderr);
             }
         }
 
