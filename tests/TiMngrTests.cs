@@ -76,6 +76,11 @@ namespace Tests
             Assert.Equal("ixtaroPRO Trade-Ideas Alert Manager (v20140830)", host.Do(() => host.Form.Text));
             Assert.StartsWith(";", host.Do(() => Control<TextBox>("textBox1").Text));
             Assert.Contains("+/-name,URL", host.Do(() => Control<TextBox>("textBox1").Text));
+
+            // An assembly other than zlib that the runtime can't find is left to it: no box, no exit.
+            host.Post(() => { try { System.Reflection.Assembly.Load("tiMngr.resources, Version=0.0.0.0, Culture=de-DE, PublicKeyToken=null"); } catch (FileNotFoundException) { } });
+            Assert.Null(host.CloseMessageBox(1000));
+            Assert.True(host.Do(() => host.Form.Visible));
         }
 
         static void Xdotool(string args)
@@ -136,10 +141,18 @@ namespace Tests
             Assert.Contains("winwidth=500", saved);
             Assert.Contains("alert=Low,WN=Lows&show0=Symbol", saved);
 
+            // Closed while minimized, the window saves where it stood; the password is saved encrypted.
             SetText("passwordTextBox", "Other");
+            Rectangle shown = host.Do(() => host.Form.Bounds);
+            host.Do(() => host.Form.WindowState = FormWindowState.Minimized);
             host.Dispose();
-            host = null;
-            Assert.Contains("pwrd=Other", File.ReadAllLines(Cfg));
+            saved = File.ReadAllLines(Cfg);
+            Assert.Contains("wintop=" + shown.Top, saved);
+            Assert.Contains("winleft=" + shown.Left, saved);
+            Assert.Contains(saved, l => l.StartsWith("pwrd="));
+            Assert.DoesNotContain(saved, l => l.Contains("Other"));
+            Open();
+            host.WaitFor(() => Control<TextBox>("passwordTextBox").Text == "Other");
         }
 
         [Fact]

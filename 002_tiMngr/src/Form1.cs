@@ -13,6 +13,7 @@ using System.Threading;
 using System.IO;
 using System.Globalization;
 using System.Drawing;
+using System.Security.Cryptography;
 
 namespace tiMngr
 {
@@ -159,13 +160,13 @@ namespace tiMngr
         {
             // The file is written only after the user has changed a field, so a plain open and
             // close leaves it as it is. The window position and the list of lines are saved
-            // together.
+            // together. The password is saved encrypted for this user of this machine.
             if (!userInfoChanged)
             { return; }
 
             string TmpStr = 
                 "userid=" + usernameTextBox.Text + Environment.NewLine +
-                "pwrd=" + passwordTextBox.Text + Environment.NewLine;
+                "pwrd=" + Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(passwordTextBox.Text), null, DataProtectionScope.CurrentUser)) + Environment.NewLine;
 
             string logOnOff;
             if (logAlertsBox.Checked )
@@ -173,10 +174,12 @@ namespace tiMngr
             else
             { logOnOff = "0"; }
 
+            // A minimized or maximized window saves the bounds it goes back to.
+            Rectangle winBounds = (this.WindowState == FormWindowState.Normal) ? this.Bounds : this.RestoreBounds;
             TmpStr = 
-                TmpStr + "wintop=" + this.Top.ToString() + Environment.NewLine+
-                "winleft=" + this.Left.ToString() + Environment.NewLine +
-                "winwidth=" + this.Width.ToString() + Environment.NewLine;
+                TmpStr + "wintop=" + winBounds.Top.ToString() + Environment.NewLine+
+                "winleft=" + winBounds.Left.ToString() + Environment.NewLine +
+                "winwidth=" + winBounds.Width.ToString() + Environment.NewLine;
             TmpStr +=
                 "logalerts=" + logOnOff + Environment.NewLine;
             string line;
@@ -789,7 +792,11 @@ namespace tiMngr
                     
                     if (dumInit.StartsWith("pwrd="))
                     {
-                        passwordTextBox.Text = impInit.Substring(equalidx + 1);
+                        // A password saved before encryption is read as it stands.
+                        try
+                        { passwordTextBox.Text = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(impInit.Substring(equalidx + 1)), null, DataProtectionScope.CurrentUser)); }
+                        catch (Exception)
+                        { passwordTextBox.Text = impInit.Substring(equalidx + 1); }
                     }
 
                     if (dumInit.StartsWith("wintop="))
@@ -868,7 +875,8 @@ namespace tiMngr
             Font drawFont;
             // The row is painted with the list's current back colour, which follows the link
             // state, yellow or green.
-            e.Graphics.FillRectangle(new SolidBrush(resultsTextBox.BackColor), e.Bounds);
+            using (SolidBrush backBrush = new SolidBrush(resultsTextBox.BackColor))
+            { e.Graphics.FillRectangle(backBrush, e.Bounds); }
 
             // Draw Item       
             if (resultsTextBox.Items[e.Index].ToString().Contains("+,"))
@@ -892,6 +900,8 @@ namespace tiMngr
                 drawFont = e.Font;
             }
             e.Graphics.DrawString(resultsTextBox.Items[e.Index].ToString(), drawFont, myBrush, e.Bounds, StringFormat.GenericDefault);
+            if (drawFont != e.Font)
+            { drawFont.Dispose(); }
 
             // If the ListBox has focus, draw a focus rectangle around the selected item.
             if ((e.State & DrawItemState.Selected) != 0)
@@ -950,8 +960,9 @@ namespace tiMngr
             Assembly assembly = null;
             string asm_path = "";
 
-            // Only zlib is looked up, first under \tymdata, then in the working folder. Any other
-            // unresolved assembly shows an error and exits the application.
+            // Only zlib is looked up, first under \tymdata, then in the working folder. A zlib that
+            // is found in neither shows an error and exits the application; any other assembly is
+            // left to the runtime.
             if (assembly == null && args.Name.Contains("zlib"))
             {
                 asm_path = @"\tymdata\zlib-ti.net.dll";
@@ -972,7 +983,7 @@ namespace tiMngr
                 catch {; }
             }
 
-            if (assembly == null)
+            if (assembly == null && args.Name.Contains("zlib"))
             {
                 if (!asm_path.Equals(""))
                 { asm_path = " \"" + asm_path + "\""; }
