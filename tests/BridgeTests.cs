@@ -328,8 +328,11 @@ namespace Tests
             Assert.Contains("~NEWS,MSFT,Earnings|", text);
             Assert.Matches(@"~LOCATE,MSFT,54=100,53=0\.5000,44=#11,30=LocateStock: FOUND 100 MSFT FOR 0\.5000/100 \[#11\] Resubmit at Same Price to Purchase Locate\|~REJ,50=11,51=902,47=\d+,1=REJECTED \[LOCATE/LOCATE\]\|$", text);
 
+            // Resubmitted at the offer's price, the order buys the locate under the offer's reference.
             Assert.Equal(0, bridge.bwsndorder("MSFT|BUY|LMT||DAY|0.5|100|LSTK|12|"));
-            Assert.Equal((int)FeedId.LOCATE, WaitOrder(1).FeedID);
+            MsgOrder purchase = WaitOrder(1);
+            Assert.Equal((int)FeedId.LOCATE, purchase.FeedID);
+            Assert.Equal("#11", purchase.OrderRef);
 
             // News reaches the bridge only when bwinit asked for it.
             var quiet = new BridgeTests();

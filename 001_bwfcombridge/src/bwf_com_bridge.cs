@@ -279,7 +279,8 @@ namespace bwf_com_bridge
         {
             assetdata aData;
 
-            foreach (object o in mySymbolMap.Keys)
+            // A copy of the keys, since the event threads may add a symbol meanwhile.
+            foreach (object o in new ArrayList(mySymbolMap.Keys))
             {
                 aData = (assetdata)mySymbolMap[o.ToString()];
 
@@ -413,10 +414,9 @@ namespace bwf_com_bridge
                         lptr++;
                     }
                     // The subscribe text is "symbol|flag", where a flag of "1" means resubscribe.
-                    // If the text has no '|', the Split leaves no second element, symb[1] throws,
-                    // and the exception reaches the caller.
+                    // A text with no '|' is a plain subscribe.
                     string[] symb = mystock.Split('|');
-                    bwsubscribe(symb[0], (symb[1] == "1"));
+                    bwsubscribe(symb[0], (symb.Length > 1 && symb[1] == "1"));
                     return -11;
                 }
             }
@@ -759,9 +759,9 @@ namespace bwf_com_bridge
 
         public int bwsubscribe(string asset, bool resubscribe)
         {
+            string symb = asset;
             try
             {
-                string symb = asset;
                 bool addBook = true;
                 // A leading "~" subscribes to level 1 only, with no book. A symbol that is already
                 // mapped returns 1 and nothing else happens.
@@ -792,6 +792,10 @@ namespace bwf_com_bridge
             }
             catch(Exception)
             {
+                // A symbol that could not be subscribed is not kept, so it can be asked for again.
+                if (symb != null)
+                    mySymbolMap.Remove(symb);
+                return -1;
             }
             return 0;
         }
@@ -1333,7 +1337,7 @@ namespace bwf_com_bridge
 
             try
             {
-                foreach (object o in mySymbolMap.Keys)
+                foreach (object o in new ArrayList(mySymbolMap.Keys))
                 {
                     assetdata aData = (assetdata)mySymbolMap[o.ToString()];
                     if (null != aData.m_SymbolData)
@@ -1695,13 +1699,13 @@ namespace bwf_com_bridge
             order.ClientOrderID = (int)cntr;
             // destok is replaced here by the feed id stored for that destination name. The
             // reference becomes "#counter|id" when a mapping exists and "#counter" when it does
-            // not.
+            // not; an LSTK order that buys a locate offer keeps the offer's reference.
             destok = myDestinations.ContainsKey(destok) ? (string)myDestinations[destok] : "";
             if (destok != "")
             {
                 order.OrderRef = "#" + cntr.ToString() + "|" + destok;
             }
-            else
+            else if (dstS != "LSTK" || string.IsNullOrEmpty(order.OrderRef))
             {
                 order.OrderRef = "#" + cntr.ToString();
             }
