@@ -107,9 +107,9 @@ namespace Tests
                 var lines = client.WaitFor(l => l.Contains(",T,"));
                 Assert.Matches(@"^ESU6,\d+,\d+,M,T1,2100\.5,4,2100\.5,12$", lines[0]);
                 Assert.Matches(@"^ESU6,\d+,\d+,M,T2,2100\.25,10,0,0$", lines[1]);
-                Assert.Matches(@"^ESU6,\d+,\d+,M,T9,0,0,0,0$", lines[8]);
-                Assert.Matches(@"^ESU6,\d+,\d+,I,2100\.5,2100\.5,1$", lines[9]);
-                Assert.Matches(@"^ESU6,\d+,\d+,T,2100\.5,3$", lines[10]);
+                Assert.Matches(@"^ESU6,\d+,\d+,M,T10,0,0,0,0$", lines[9]);
+                Assert.Matches(@"^ESU6,\d+,\d+,I,2100\.5,2100\.5,1$", lines[10]);
+                Assert.Matches(@"^ESU6,\d+,\d+,T,2100\.5,3$", lines[11]);
 
                 // Later changes are broadcast from the shallowest changed row.
                 Depth(ES, MarketDataType.Ask, Operation.Remove, 0, 0, 0);
@@ -164,13 +164,17 @@ namespace Tests
             Start(7306);
             Book(ES, 2100.25, 2100.5);
             Hashtable reqs = UiThread.Field<Hashtable>(strategy, "HTreqs");
+            string other = null;
             using (var leaving = Connect(7306))
             {
                 leaving.Send("+M,ESU6");
                 leaving.WaitFor(l => l.Contains(",I,"));
                 Assert.Equal(2, ui.Do(() => reqs.Count));
+                // Another client's subscription, whose handle begins with this one's digits, stays.
+                other = ui.Do(() => reqs.Keys.Cast<string>().Single(k => k.EndsWith(",")).TrimEnd(',') + "9,mESU6");
+                ui.Do(() => reqs.Add(other, 1));
             }
-            ui.WaitFor(() => reqs.Count == 0);
+            ui.WaitFor(() => reqs.Count == 1 && reqs.ContainsKey(other));
             using (var client = Connect(7306))
                 client.WaitFor(l => l == "?", 16000);
         }
@@ -216,6 +220,12 @@ namespace Tests
             // A position on another account is not this button's.
             ui.Do(() => Control<ComboBox>("acctBox").Text = "Acct2");
             ui.WaitFor(() => flat.Text == "FLAT");
+            // Chosen, it shows, but the strategy's orders go to its own account, so none is sent.
+            Account other = Globals.Accounts[0];
+            other.Positions.Add(new Position(other, new Instrument("YM 09-16", "Globex"), MarketPosition.Long, 1, 18000));
+            ui.WaitFor(() => flat.Text == "FLAT +1");
+            ui.Do(() => flat.PerformClick());
+            Assert.Equal(2, strategy.Orders.Count);
         }
 
         [Fact]
@@ -251,6 +261,23 @@ namespace Tests
             finally
             {
                 Console.SetError(stderr);
+            }
+        }
+
+        [Fact]
+        public void TakenPortWarnsAndTheStrategyRuns()
+        {
+            var taken = new TcpListener(System.Net.IPAddress.Loopback, 7311);
+            taken.Start();
+            try
+            {
+                Start(7311);
+                Assert.Equal("BIND already exists on port 7311!", ui.CloseMessageBox());
+                Assert.NotNull(Window());
+            }
+            finally
+            {
+                taken.Stop();
             }
         }
 

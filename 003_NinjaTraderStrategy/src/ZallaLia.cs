@@ -240,7 +240,9 @@ namespace NinjaTrader.Strategy
     
     private  void ListenForClients()
     {        
-      tcpListener.Start();
+      // The port is bound here; when it is already taken, the warning is shown and no client is served.
+      try { tcpListener.Start(); }
+      catch (SocketException) { MessageBox.Show("BIND already exists on port "+tcpPort+"!"); return; }
       
       while (!stopAll)
       {
@@ -249,14 +251,15 @@ namespace NinjaTrader.Strategy
           TcpClient client = tcpListener.AcceptTcpClient();
 
           Thread clientThread = new Thread(new ParameterizedThreadStart(HandleClientComm));
-          clientThread.Start(client);
           // The client and its exch request are queued under the same lock so the timer always
-          // sees them in matching order.
+          // sees them in matching order, and before its reader starts, so its own requests and
+          // close come after them.
           lock (clientReqs)
           { 
             lock (clientList) { clientList.AddLast(client); }
             clientReqs.AddLast(client.Client.Handle.ToString()+ ",exch");
           }
+          clientThread.Start(client);
         }
         catch (SocketException)
         {
@@ -356,10 +359,9 @@ namespace NinjaTrader.Strategy
             
               for (int i = HTreqs.Count-1; i >= 0; i--)
               {
-                // Matches every key starting with this client's handle, both subscriptions and its
-                // "<handle>," client entry; a handle that is a numeric prefix of another handle
-                // would also match.
-                if (parts[0] == arr[i].ToString().Substring(0, parts[0].Length) )  // chop off beyond the ,
+                // Matches every key of this client's handle, both subscriptions and its "<handle>,"
+                // client entry.
+                if (arr[i].ToString().StartsWith(parts[0] + ","))
                 {
                   HTreqs.Remove(arr[i].ToString());
                 }
@@ -577,7 +579,7 @@ namespace NinjaTrader.Strategy
         asset  = (assetData)ad.Value;
 
         // Need prices to build consistent updates (initial state with both sides empty result in a flurry of meaningless updates as they fill in)
-        if (asset.tbProcessEvt && asset.bidRows[0].Price != 0 && asset.askRows[0].Price != 0)
+        if (asset.tbProcessEvt && asset.bidRows.Count == 10 && asset.askRows.Count == 10 && asset.bidRows[0].Price != 0 && asset.askRows[0].Price != 0)
         {
           // Heartbeat rule: with no price change for 7.5 s a "HB" line is still sent to top-book
           // subscribers.
@@ -706,9 +708,9 @@ namespace NinjaTrader.Strategy
       dBuffer = "";
       bool bInsideChg = false;
       
-      // Only rows 0..8 are compared and sent, so the tenth ladder row is kept but never streamed;
-      // on a broadcast, rows below sendStIx are skipped as unchanged.
-      for (int ix = sendStIx; ix < 9; ix++)
+      // All ten rows are compared and sent; on a broadcast, rows below sendStIx are skipped as
+      // unchanged.
+      for (int ix = sendStIx; ix < 10; ix++)
       {
         bool bidPrcChgd = Math.Abs(asset.lastDepthsRows[ix].bid - asset.bidRows[ix].Price) > 0.00001;
         bool ofrPrcChgd = Math.Abs(asset.lastDepthsRows[ix].ofr - asset.askRows[ix].Price) > 0.00001;
@@ -1106,7 +1108,7 @@ namespace NinjaTrader.Strategy
     
     /// <summary>
     /// Sends a market order for the full quantity on the chosen account and contract to close it;
-    /// does nothing when no such position exists.
+    /// does nothing when no such position exists or the account is not the strategy's.
     /// </summary>
     private void button_FILL_Click(object sender, EventArgs e)
     {
@@ -1120,6 +1122,13 @@ namespace NinjaTrader.Strategy
           {
             if (p.Account.Name == acctBox.Text && p.Instrument.FullName == instr)
             {
+              // SubmitOrder trades the strategy's own account, so another account's position is
+              // not closed from here.
+              if (p.Account.Name != Account.Name)
+              {
+                Print("NOT FLATTENED: " + p.Account.Name + " is not the strategy's account " + Account.Name);
+                continue;
+              }
 
               Print(
                 "FLATTENING: "      + 

@@ -173,6 +173,10 @@ namespace NinjaTrader.Strategy
         public bool Running { get; set; }
         public List<Order> Orders = new List<Order>();
 
+        /// <summary>The account the strategy trades; the host starts it on Sim101 unless it names
+        /// another.</summary>
+        public Account Account { get; set; }
+
         public Bars[] BarsArray { get { return bars.ToArray(); } }
 
         /// <summary>The instrument of the bars series whose event is being handled.</summary>
@@ -214,6 +218,8 @@ namespace NinjaTrader.Strategy
             bars.Clear();
             bars.Add(new Bars { BarsData = new BarsData { Instrument = new Instrument(chartInstrument, exchange) } });
             barsInProgress = 0;
+            if (Account == null)
+                Account = Globals.Accounts.Find(a => a.Name == "Sim101");
             Initialize();
             OnStartUp();
         }
