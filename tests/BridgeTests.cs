@@ -139,6 +139,11 @@ namespace Tests
             Assert.Equal(1, bridge.bwinit(1));
             Assert.True(Directory.Exists("logs"));
             Assert.Equal("logs\\bwf_com_bridge_" + TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time")).ToString("yyyyMMdd") + ".log", Log.Filename);
+
+            // An assembly other than zlib that the runtime can't find is left to it, with no box.
+            var ui = new UiThread();
+            ui.Post(() => { try { Assembly.Load("bwf_com_bridge.resources, Version=0.0.0.0, Culture=de-DE, PublicKeyToken=null"); } catch (FileNotFoundException) { } });
+            Assert.Null(ui.CloseMessageBox(1000));
         }
 
         [Fact]

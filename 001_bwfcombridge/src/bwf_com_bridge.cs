@@ -2038,7 +2038,9 @@ namespace bwf_com_bridge
                 catch { }
             }
 
-            if (asm == null)
+            // Only a zlib that can't be found shows the error; any other assembly is left to the
+            // runtime.
+            if (asm == null && args.Name.Contains("zlib"))
             {
                 if (!path.Equals(""))
                     path = " \"" + path + "\"";
