@@ -46,10 +46,10 @@ namespace tiMngr
             InitializeComponent();
             
             //check for more than one copy running...
-            Process[] NumProc = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location));
+            Process[] sameName = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location));
             // Counts processes with this executable's name, so a second copy closes itself after a
             // short notice.
-            if (NumProc.Length > 1)
+            if (sameName.Length > 1)
             {
                 Form1.AutoClosingMessageBox.Show("ixtaroPRO Trade-Ideas Alert Manager Already Active!", "tiMngr", 2500);
                 Process.GetCurrentProcess().Kill();
@@ -164,7 +164,7 @@ namespace tiMngr
             if (!userInfoChanged)
             { return; }
 
-            string TmpStr = 
+            string settings = 
                 "userid=" + usernameTextBox.Text + Environment.NewLine +
                 "pwrd=" + Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(passwordTextBox.Text), null, DataProtectionScope.CurrentUser)) + Environment.NewLine;
 
@@ -176,11 +176,11 @@ namespace tiMngr
 
             // A minimized or maximized window saves the bounds it goes back to.
             Rectangle winBounds = (this.WindowState == FormWindowState.Normal) ? this.Bounds : this.RestoreBounds;
-            TmpStr = 
-                TmpStr + "wintop=" + winBounds.Top.ToString() + Environment.NewLine+
+            settings = 
+                settings + "wintop=" + winBounds.Top.ToString() + Environment.NewLine+
                 "winleft=" + winBounds.Left.ToString() + Environment.NewLine +
                 "winwidth=" + winBounds.Width.ToString() + Environment.NewLine;
-            TmpStr +=
+            settings +=
                 "logalerts=" + logOnOff + Environment.NewLine;
             string line;
             // Lines are saved without brackets, so the same entry loads back as one "alert=" line
@@ -193,46 +193,46 @@ namespace tiMngr
                 line = line.Replace("]", String.Empty);
                 if (!line.Equals(""))
                 {
-                    TmpStr =
-                        TmpStr + "alert=" + line + Environment.NewLine;
+                    settings =
+                        settings + "alert=" + line + Environment.NewLine;
                 }
             }
 
-            System.IO.File.WriteAllText(@"\tymdata\tiMngr.cfg", TmpStr, Encoding.ASCII);
+            System.IO.File.WriteAllText(@"\tymdata\tiMngr.cfg", settings, Encoding.ASCII);
         }
 
-        private string AddPriceFieldToReq(string dums)
+        private string AddPriceFieldToReq(string request)
         {
                 // A request that already asks for Price is returned unchanged, so repeated logins
                 // never add a second Price field.
-                if (dums.Contains("=Price"))
-                { return(dums); }
+                if (request.Contains("=Price"))
+                { return(request); }
                 // Scans right to left for the last "=" that directly follows a digit, then
                 // collects the digits before it. Example: "...&show3=Symbol" gives showNum "3", so
                 // "&show4=Price" is appended. The loop stops at i > 1, so a digit at index 0 is
                 // never read.
-                int i = dums.Length - 1;
+                int i = request.Length - 1;
                 string showNum = "";
                 for (; i > 1; i--)
                 {
                     if (!showNum.Equals(""))
                     {
-                        if (!Char.IsNumber(dums[i - 1]))
+                        if (!Char.IsNumber(request[i - 1]))
                             break;
-                        showNum = dums[i - 1] + showNum;
+                        showNum = request[i - 1] + showNum;
                     }
-                    if ((dums[i]).Equals('=') && Char.IsNumber(dums[i - 1]))
+                    if ((request[i]).Equals('=') && Char.IsNumber(request[i - 1]))
                     {
-                        showNum = dums[i - 1].ToString();
+                        showNum = request[i - 1].ToString();
                     }
                 }
                 // If no "showN=" pattern is found, the request goes out without a Price field.
                 // Alerts from that stream then land in the "NO PRICE" warning branch of the data
                 // handler.
                 if (!showNum.Equals(""))
-                    dums = dums + "&show" + (Convert.ToInt16(showNum) + 1).ToString() + "=Price";
+                    request = request + "&show" + (Convert.ToInt16(showNum) + 1).ToString() + "=Price";
 
-            return (dums);
+            return (request);
         }
 
         private void loginButton_Click(object sender, EventArgs e)
@@ -246,11 +246,10 @@ namespace tiMngr
                 (_connectionMaster.LoginManager.AccountStatus.ToString().Equals("AnotherUser")) )
             {
                 _connectionMaster.LoginManager.LogOut();
-                _connectionMaster.LoginManager.AccountStatus.ToString().Equals("AnotherUser");
                 _connectionMaster.LoginManager.Username = usernameTextBox.Text;
                 _connectionMaster.LoginManager.Password = passwordTextBox.Text;
 
-                _connectionMaster.ConnectionBase.ConnectionFactory = (TradeIdeas.ServerConnection.IConnectionFactory)new TradeIdeas.ServerConnection.TcpIpConnectionFactory("server.trade-ideas.com", 443);
+                _connectionMaster.ConnectionBase.ConnectionFactory = new TradeIdeas.ServerConnection.TcpIpConnectionFactory("server.trade-ideas.com", 443);
             }
 
             // Old streams are stopped and the name maps are cleared before the text is parsed
@@ -267,99 +266,99 @@ namespace tiMngr
             streamNames.Clear();
             altStreamNames.Clear();
 
-            string dums = "";
-            int DumN = 0;
-            int dumo = 0;
-            int dumDir = 0;
-            string impL = "";
+            string request = "";
+            int rowNumber = 0;
+            int commaIdx = 0;
+            int direction = 0;
+            string alertName = "";
 
             foreach (string xLine in textBox1.Text.Split('\n'))
               {
-                    DumN++;
-                    dums = xLine;
+                    rowNumber++;
+                    request = xLine;
                     // The ";" test runs before trimming. Only a semicolon in the very first column
                     // makes a line a comment.
-                    if (!dums.StartsWith(";"))
+                    if (!request.StartsWith(";"))
                     {
-                        dums = dums.Replace("\r", String.Empty).Trim();
-                        dums = dums.Replace("[", String.Empty);
-                        dums = dums.Replace("]", String.Empty);
-                        dums = dums.Replace("\"", String.Empty);
-                        dums = dums.Replace("http://www.trade-ideas.com/View.php?", String.Empty);
+                        request = request.Replace("\r", String.Empty).Trim();
+                        request = request.Replace("[", String.Empty);
+                        request = request.Replace("]", String.Empty);
+                        request = request.Replace("\"", String.Empty);
+                        request = request.Replace("http://www.trade-ideas.com/View.php?", String.Empty);
 
-                        if (!dums.Equals(""))
+                        if (!request.Equals(""))
                         {
                             // Each line has the form "[+/-]name,URL". The sign is saved as the
                             // direction: +1 long, -1 short, 0 none. A line without a comma aborts
                             // the whole login, and streams already started for earlier lines keep
                             // running.
-                            dumo = dums.IndexOf(',');
-                            if (dumo == -1)
+                            commaIdx = request.IndexOf(',');
+                            if (commaIdx == -1)
                             {
-                                Form1.AutoClosingMessageBox.Show("rowNumber " + DumN.ToString() + ": \"" + dums +
+                                Form1.AutoClosingMessageBox.Show("rowNumber " + rowNumber.ToString() + ": \"" + request +
                                     "\"\n\nInvalid Request Format! Should be: \"+/-name,URL\" or \"name,URL\", where \"name\" is the ixtaroPRO Alert Name (+/-), and \"URL\" is the Trade-Ideas Alert URL to use!",
                                     "tiMngr", 25000);
                                 return;
                             }
-                            impL = dums.Substring(0, dumo);
+                            alertName = request.Substring(0, commaIdx);
 
-                            dumDir = 0;
-                            if (impL.StartsWith("+"))
+                            direction = 0;
+                            if (alertName.StartsWith("+"))
                             {
-                                dumDir = 1;
-                                impL = impL.Substring(1);
+                                direction = 1;
+                                alertName = alertName.Substring(1);
                             }
-                            else if (impL.StartsWith("-"))
+                            else if (alertName.StartsWith("-"))
                             {
-                                dumDir = -1;
-                                impL = impL.Substring(1);
+                                direction = -1;
+                                alertName = alertName.Substring(1);
                             }
-                            string impLL = impL;
+                            string listedName = alertName;
 
-                            if (!impL.Equals(""))
+                            if (!alertName.Equals(""))
                             {
                                 // When the URL carries "WN=", the row number is inserted into the
                                 // window name, for example "WN=Gap Up" becomes "WN=5: Gap Up". The
                                 // decoded value becomes the lookup key, so the key matches the
                                 // WindowName the server reports back for that stream.
-                                int dumO = dums.IndexOf("WN=");
-                                if (dumO > 0)
+                                int wnIdx = request.IndexOf("WN=");
+                                if (wnIdx > 0)
                                 {
-                                    dums = dums.Insert(dumO + 3, DumN.ToString() + ": ");
-                                    impL = "";
-                                    dumO = dumO + 3;
+                                    request = request.Insert(wnIdx + 3, rowNumber.ToString() + ": ");
+                                    alertName = "";
+                                    wnIdx = wnIdx + 3;
                                     // Reads the WN value up to the next "&". Each "+" is turned
                                     // into a space before URL unescaping, as in form encoding.
-                                    for (; (dumO < dums.Length) && (dums.Substring(dumO, 1) != "&"); dumO++)
+                                    for (; (wnIdx < request.Length) && (request.Substring(wnIdx, 1) != "&"); wnIdx++)
                                     {
-                                        impL = impL + dums.Substring(dumO, 1).Replace("+", " ");
+                                        alertName = alertName + request.Substring(wnIdx, 1).Replace("+", " ");
                                     }
-                                    impL = Uri.UnescapeDataString(impL);
+                                    alertName = Uri.UnescapeDataString(alertName);
                                 }
                                 try
                                 {
                                     // Keys are lower-cased, and the data handler lower-cases
                                     // WindowName before looking it up. A duplicate key only shows
                                     // a warning, and the stream is still started below.
-                                    streamNames.Add(impL.ToLower(), dumDir);
-                                    altStreamNames.Add(impL.ToLower(), impLL);
+                                    streamNames.Add(alertName.ToLower(), direction);
+                                    altStreamNames.Add(alertName.ToLower(), listedName);
                                 }
                                 catch (Exception ex)
                                 {
-                                    Form1.AutoClosingMessageBox.Show("rowNumber " + DumN.ToString() + 
-                                        ": \"WN=" + impL + "\"\n\nEach Trade-Ideas Alert Must Have a Unique \"WN\" WindowID!\n\n" +
+                                    Form1.AutoClosingMessageBox.Show("rowNumber " + rowNumber.ToString() + 
+                                        ": \"WN=" + alertName + "\"\n\nEach Trade-Ideas Alert Must Have a Unique \"WN\" WindowID!\n\n" +
                                         ex.ToString(), "tiMngr", 25000);
                                 }
                             }
                             // Keeps only the part after the first comma as the request. This also
                             // runs when the name is empty.
-                            dums = dums.Substring(dumo + 1);
+                            request = request.Substring(commaIdx + 1);
                         }
 
-                        if (!dums.Equals(""))
+                        if (!request.Equals(""))
                         {
-                            dums = AddPriceFieldToReq(dums);
-                            _streamingAlerts.Add(Connection.StreamingAlertsManager.GetAlerts(dums));
+                            request = AddPriceFieldToReq(request);
+                            _streamingAlerts.Add(Connection.StreamingAlertsManager.GetAlerts(request));
                             _streamingAlerts[_streamingAlerts.Count - 1].StreamingAlertsData += new StreamingAlertsData(_streamingAlerts_StreamingAlertsData);
                             _streamingAlerts[_streamingAlerts.Count - 1].StreamingAlertsConfig += new StreamingAlertsConfig(_streamingAlerts_StreamingAlertsConfig);
                             _streamingAlerts[_streamingAlerts.Count - 1].Start();
@@ -455,7 +454,7 @@ namespace tiMngr
             }
 
             if (!TYMOkay)
-                { resultsTextBox.BackColor = Color.Yellow;; }
+                { resultsTextBox.BackColor = Color.Yellow; }
             else
                 { resultsTextBox.BackColor = Color.LightGreen; }
 
@@ -522,30 +521,30 @@ namespace tiMngr
 
             Thread.CurrentThread.CurrentCulture = new CultureInfo("en-us");
             string wName = source.WindowName.ToLower();
-            string impL = "";
-            string tymL = "";
-            int impN = 0;
-            string impN2;
+            string dirSuffix = "";
+            string dirSign = "";
+            int direction = 0;
+            string altName;
 
             // A stream whose name is not in the map gets no direction suffix. After this, the name
             // is swapped for the user's own alias when one was listed.
-            if (this.streamNames.TryGetValue(wName, out impN))
+            if (this.streamNames.TryGetValue(wName, out direction))
             {
-                if (impN > 0)
+                if (direction > 0)
                 {
-                    impL = "  (PL)";
-                    tymL = "+";
+                    dirSuffix = "  (PL)";
+                    dirSign = "+";
                 }
-                else if (impN < 0)
+                else if (direction < 0)
                 {
-                    impL = "  (PS)";
-                    tymL = "-";
+                    dirSuffix = "  (PS)";
+                    dirSign = "-";
                 }
             }
 
-            if (this.altStreamNames.TryGetValue(wName, out impN2))
+            if (this.altStreamNames.TryGetValue(wName, out altName))
             {
-                wName = impN2;
+                wName = altName;
             }
 
             // Multi-word names become CamelCase without spaces, for example "gap up" becomes
@@ -553,53 +552,53 @@ namespace tiMngr
             // through "+," and "-,".
             if (wName.Contains(" "))
             {
-                wName = (CapitalizeWords(wName)).Replace(" ", "") + tymL;
+                wName = (CapitalizeWords(wName)).Replace(" ", "") + dirSign;
             }
             else
             {
-                wName = wName + tymL;
+                wName = wName + dirSign;
             }
 
             this.messageCount++;
             messageCountLabel.Text = "Messages: " + this.messageCount;
 
-            bool impB;
-            string apk, apval;
-            string dumAlert;
-            string dumFields = "";
-            string dumSymbol = "";
-            string dumDesc = "";
-            string dumPrice = "";
+            bool showRow;
+            string fieldKey, fieldValue;
+            string alertText;
+            string extraFields = "";
+            string symbol = "";
+            string description = "";
+            string price = "";
             bool histFlag = false;
-            double v1;
+            double number;
 
             foreach (RowData UpdatedRow in data)
             {
-                impB = true;
+                showRow = true;
 
-                dumFields = "";
-                dumSymbol = "";
-                dumDesc = "";
-                dumPrice = "";
+                extraFields = "";
+                symbol = "";
+                description = "";
+                price = "";
                 histFlag = false;
 
                 // One pass collects symbol, price and description. Every key that is not listed in
                 // the switch is added as an extra field.
                 foreach (KeyValuePair<object, object> kvp in ((Dictionary<object, object>)UpdatedRow.Data))
                 {
-                    apk = kvp.Key.ToString();
-                    apval = kvp.Value.ToString();
-                    switch (apk)
+                    fieldKey = kvp.Key.ToString();
+                    fieldValue = kvp.Value.ToString();
+                    switch (fieldKey)
                     {
                         case "ALT_DESCRIPTION":
                             break;
                         case "HISTORICAL":
-                            if (apval.Equals("1"))
+                            if (fieldValue.Equals("1"))
                             {
                                 histFlag = true;
                                 if (!historicalBox.Checked)
                                 {
-                                    impB = false;
+                                    showRow = false;
                                 }
                             }
                             break;
@@ -609,37 +608,37 @@ namespace tiMngr
                         case "TYPE":
                             break;
                         case "SYMBOL":
-                            dumSymbol = apval;
+                            symbol = fieldValue;
                             break;
                         case "c_D_Symbol":
                         case "four_digits":
                             break;
                         case "c_Price":
-                            dumPrice = apval;
+                            price = fieldValue;
                             break;
                         case "DESCRIPTION":
                             // A blank description, or one that matches the listed markers, marks
                             // the row as not shown. Later keys in the same row cannot undo that.
-                            if (apval.Equals("") || apval.Contains(".com") || apval.Contains("DEMO") ||
-                                apval.Contains("Trade-Ideas") || apval.Contains("delayed"))
+                            if (fieldValue.Equals("") || fieldValue.Contains(".com") || fieldValue.Contains("DEMO") ||
+                                fieldValue.Contains("Trade-Ideas") || fieldValue.Contains("delayed"))
                             {
-                                impB = false;
+                                showRow = false;
                             }
-                            if (impB)
+                            if (showRow)
                             {
-                                dumDesc = CapitalizeWords(apval);
-                                dumDesc = dumDesc.Trim(new char[] { ' ', '.' }).Replace("  ", " ");
-                                dumDesc = dumDesc.Replace(": ", ":").Replace(". ", ", ").Replace("'", "");
+                                description = CapitalizeWords(fieldValue);
+                                description = description.Trim(new char[] { ' ', '.' }).Replace("  ", " ");
+                                description = description.Replace(": ", ":").Replace(". ", ", ").Replace("'", "");
                             }
                             break;
 
                         default:
                             // Strips the "c_" prefix. The short names tf, vl and rs get a "ti"
                             // prefix.
-                            apk = apk.ToLower().Replace("c_", "");
-                            if (apk.Equals("tf") || apk.Equals("vl") || apk.Equals("rs"))
+                            fieldKey = fieldKey.ToLower().Replace("c_", "");
+                            if (fieldKey.Equals("tf") || fieldKey.Equals("vl") || fieldKey.Equals("rs"))
                             {
-                                apk = "ti"+apk;
+                                fieldKey = "ti"+fieldKey;
                             }
 
                             try
@@ -648,30 +647,30 @@ namespace tiMngr
                                 // unscaled. Large numbers are shortened: 2500000000 becomes
                                 // "2.50B", 3400000 becomes "3.40M", and 25000 becomes "25.00T",
                                 // counted in thousands. Values of 10000 or less stay as they are.
-                                v1 = Convert.ToDouble(apval);
+                                number = Convert.ToDouble(fieldValue);
                             }
                             catch (Exception)
                             {
-                                v1 = 0;
+                                number = 0;
                             }
 
-                            if (v1 > 1000000000)
+                            if (number > 1000000000)
                             {
-                                double d1 = v1 / 1000000000;
-                                apval = d1.ToString("0.00")+"B";
+                                double scaled = number / 1000000000;
+                                fieldValue = scaled.ToString("0.00")+"B";
                             }
-                            else if (v1 > 1000000)
+                            else if (number > 1000000)
                             {
-                                double d1 = v1 / 1000000;
-                                apval = d1.ToString("0.00") + "M";
+                                double scaled = number / 1000000;
+                                fieldValue = scaled.ToString("0.00") + "M";
                             }
-                            else if (v1 > 10000)
+                            else if (number > 10000)
                             {
-                                double d1 = v1 / 1000;
-                                apval = d1.ToString("0.00") + "T";
+                                double scaled = number / 1000;
+                                fieldValue = scaled.ToString("0.00") + "T";
                             }
 
-                            dumFields = dumFields + ", " + apk + ":" + apval;
+                            extraFields = extraFields + ", " + fieldKey + ":" + fieldValue;
                             break;
 
                     }
@@ -680,58 +679,58 @@ namespace tiMngr
                 // Only a row with symbol, price and description is sent to the companion and
                 // logged. A shown row missing any of these appears only in the list, with a
                 // warning for the first field that is missing.
-                if (impB && !dumSymbol.Equals("") &&
-                    !dumPrice.Equals("") && !dumDesc.Equals(""))
+                if (showRow && !symbol.Equals("") &&
+                    !price.Equals("") && !description.Equals(""))
                 {
                     if (histFlag)
                     {
-                        dumDesc = "HISTORICAL; " + dumDesc;
+                        description = "HISTORICAL; " + description;
                     }
                     DateTime timeNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, estTimeZoneInfo);
                     string timeS = String.Format("{0:M/dd, H:mm:ss}", timeNow);
-                    dumAlert = dumSymbol + " (" + timeS + ", " + dumPrice + "): " + "API; " + wName + ", " + dumDesc + dumFields + impL;
-                    resultsTextBox.Items.Insert(0, dumAlert + "  [" + source.WindowName.ToString() + "]");
+                    alertText = symbol + " (" + timeS + ", " + price + "): " + "API; " + wName + ", " + description + extraFields + dirSuffix;
+                    resultsTextBox.Items.Insert(0, alertText + "  [" + source.WindowName.ToString() + "]");
                     // Forwarding happens only while the link is up. Alerts that arrive while it is
                     // down are not queued.
                     if (TYMOkay)
                     {
-                        SendTYMRequest("ALRT," + dumAlert);
+                        SendTYMRequest("ALRT," + alertText);
                     }
                     if (logAlertsBox.Checked)
                     {
                         string dateS = String.Format("{0:yyyyMMdd}", timeNow);
                         // Creates one log file per Eastern-time day. The folder must already
                         // exist, because AppendAllText does not create it.
-                        System.IO.File.AppendAllText(@"\tymdata\logfiles\api" + dateS + ".log", dumAlert + Environment.NewLine, Encoding.ASCII);
+                        System.IO.File.AppendAllText(@"\tymdata\logfiles\api" + dateS + ".log", alertText + Environment.NewLine, Encoding.ASCII);
                     }
                     alertCount++;
                     alertCountLabel.Text = "Alerts: " + alertCount;
                 }
-                else if (impB)
+                else if (showRow)
                 {
                     DateTime timeNow = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, estTimeZoneInfo);
                     string timeS = String.Format("{0:M/dd, H:mm:ss}", timeNow);
-                    string dumSpecial = "";
+                    string warning = "";
 
-                    if (dumSymbol.Equals("")) 
+                    if (symbol.Equals("")) 
                     {
-                        dumSpecial = "WARNING, NO SYMBOL: ";
-                        dumSymbol = "???";
+                        warning = "WARNING, NO SYMBOL: ";
+                        symbol = "???";
                     }
-                    else if (dumPrice.Equals("")) 
+                    else if (price.Equals("")) 
                     { 
-                        dumSpecial = "WARNING, NO PRICE: ";
-                        dumPrice = "???.??";
+                        warning = "WARNING, NO PRICE: ";
+                        price = "???.??";
                     }
-                    else if (dumDesc.Equals(""))
+                    else if (description.Equals(""))
                     { 
-                        dumSpecial = "WARNING, NO DESCRIPTION: ";
-                        dumDesc = "???";
+                        warning = "WARNING, NO DESCRIPTION: ";
+                        description = "???";
                     }
 
-                    dumAlert = dumSpecial + dumSymbol + " (" + timeS + ", " + dumPrice + "): " + "API; " + wName + ", " + dumDesc + dumFields + impL;
-                    dumAlert = dumAlert + "  [" + source.WindowName.ToString() + "]";
-                    resultsTextBox.Items.Insert(0, dumAlert);
+                    alertText = warning + symbol + " (" + timeS + ", " + price + "): " + "API; " + wName + ", " + description + extraFields + dirSuffix;
+                    alertText = alertText + "  [" + source.WindowName.ToString() + "]";
+                    resultsTextBox.Items.Insert(0, alertText);
                 }
             }
         }
@@ -771,67 +770,67 @@ namespace tiMngr
             { return; }
             getSettings = false;
 
-            bool firstWavList = false;
+            bool alertsRead = false;
             
             if (System.IO.File.Exists(@"\tymdata\tiMngr.cfg"))
             {
-                string[] DumInit = System.IO.File.ReadAllLines(@"\tymdata\tiMngr.cfg", Encoding.ASCII);
+                string[] cfgLines = System.IO.File.ReadAllLines(@"\tymdata\tiMngr.cfg", Encoding.ASCII);
 
-                foreach (string impInit in DumInit)
+                foreach (string cfgLine in cfgLines)
                 {
                     // Keys are matched without regard to case, but values are taken from the
                     // original line so that case is kept. Only the first "=" splits key from
                     // value.
-                    string dumInit = impInit.ToLower();
-                    int equalidx = dumInit.IndexOf('=');
+                    string lowerLine = cfgLine.ToLower();
+                    int equalidx = lowerLine.IndexOf('=');
 
-                    if (dumInit.StartsWith("userid="))
+                    if (lowerLine.StartsWith("userid="))
                     {
-                        usernameTextBox.Text = impInit.Substring(equalidx + 1);
+                        usernameTextBox.Text = cfgLine.Substring(equalidx + 1);
                     }
                     
-                    if (dumInit.StartsWith("pwrd="))
+                    if (lowerLine.StartsWith("pwrd="))
                     {
                         // A password saved before encryption is read as it stands.
                         try
-                        { passwordTextBox.Text = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(impInit.Substring(equalidx + 1)), null, DataProtectionScope.CurrentUser)); }
+                        { passwordTextBox.Text = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(cfgLine.Substring(equalidx + 1)), null, DataProtectionScope.CurrentUser)); }
                         catch (Exception)
-                        { passwordTextBox.Text = impInit.Substring(equalidx + 1); }
+                        { passwordTextBox.Text = cfgLine.Substring(equalidx + 1); }
                     }
 
-                    if (dumInit.StartsWith("wintop="))
+                    if (lowerLine.StartsWith("wintop="))
                     {
-                        this.Top = Convert.ToInt32(impInit.Substring(equalidx + 1));
+                        this.Top = Convert.ToInt32(cfgLine.Substring(equalidx + 1));
                     }
 
-                    if (dumInit.StartsWith("winleft="))
+                    if (lowerLine.StartsWith("winleft="))
                     {
-                        this.Left = Convert.ToInt32(impInit.Substring(equalidx + 1));
+                        this.Left = Convert.ToInt32(cfgLine.Substring(equalidx + 1));
                     }
 
-                    if (dumInit.StartsWith("winwidth="))
+                    if (lowerLine.StartsWith("winwidth="))
                     {
-                        this.Width = Convert.ToInt32(impInit.Substring(equalidx + 1));
+                        this.Width = Convert.ToInt32(cfgLine.Substring(equalidx + 1));
                     }
 
-                    if (dumInit.StartsWith("logalerts="))
+                    if (lowerLine.StartsWith("logalerts="))
                     {
-                        if (impInit.Substring(equalidx + 1).Equals("1"))
+                        if (cfgLine.Substring(equalidx + 1).Equals("1"))
                             logAlertsBox.Checked = true;
                         else
                             logAlertsBox.Checked = false;
                     }
                     else
-                    if (dumInit.StartsWith("alert="))
+                    if (lowerLine.StartsWith("alert="))
                     {
                         // The first "alert=" entry clears the list built into the form. Later
                         // entries are appended after it.
-                        if (!firstWavList)
+                        if (!alertsRead)
                         {
                             textBox1.Text = "";
                         }
-                        firstWavList = true;
-                        textBox1.Text = textBox1.Text + impInit.Substring(equalidx + 1) + Environment.NewLine;
+                        alertsRead = true;
+                        textBox1.Text = textBox1.Text + cfgLine.Substring(equalidx + 1) + Environment.NewLine;
                     }
                 }
                 userInfoChanged = false;
