@@ -344,11 +344,11 @@ namespace bwf_com_bridge
 
                 if (QteData.Count != 0)
                 {
-                    int lRectLength = Marshal.SizeOf(typeof(dllrec));
-                    IntPtr P_L_record = Marshal.AllocHGlobal(lRectLength);
-                    byte[] rtnValue = new byte[lRectLength];
+                    int recordLength = Marshal.SizeOf(typeof(dllrec));
+                    IntPtr recordPtr = Marshal.AllocHGlobal(recordLength);
+                    byte[] recordBytes = new byte[recordLength];
                 
-                    // Each record is written at offset lRectLength * numEvents. A null entry is
+                    // Each record is written at offset recordLength * numEvents. A null entry is
                     // removed without taking a slot, so the written records stay packed with no
                     // gaps.
                     while (QteData.Count != 0 && numEvents < 9999)
@@ -358,19 +358,19 @@ namespace bwf_com_bridge
                             // StructureToPtr lays out the two strings as fixed fields under the
                             // sequential, Pack=1 layout. Because of that, every record has the
                             // same size no matter how long the symbol or market-maker text is.
-                            Marshal.StructureToPtr(QteData[0], P_L_record, false);
-                            Marshal.Copy(P_L_record, rtnValue, 0, lRectLength);
-                            ptr = lRectLength * numEvents;
-                            for (int i = 0; i <= lRectLength - 1; i++)
+                            Marshal.StructureToPtr(QteData[0], recordPtr, false);
+                            Marshal.Copy(recordPtr, recordBytes, 0, recordLength);
+                            ptr = recordLength * numEvents;
+                            for (int i = 0; i <= recordLength - 1; i++)
                             {
-                                events[ptr + i] = rtnValue[i];
+                                events[ptr + i] = recordBytes[i];
                             }
                             numEvents++;
                         }
                         QteData.RemoveAt(0);
                     }
 
-                    Marshal.FreeHGlobal(P_L_record);
+                    Marshal.FreeHGlobal(recordPtr);
                 }
             }
 
@@ -384,9 +384,9 @@ namespace bwf_com_bridge
         /// </summary>
         public unsafe int bwgetdata(byte* data)
         {
-            if ((byte)data[0] == (byte)0x5b)
+            if (data[0] == 0x5b)
             {
-                if ((byte)data[1] == (byte)0x6f && (byte)data[2] == (byte)0x72 && (byte)data[3] == (byte)0x64 && (byte)data[4] == (byte)0x5d)
+                if (data[1] == 0x6f && data[2] == 0x72 && data[3] == 0x64 && data[4] == 0x5d)
                 {
                     String myorder;
                     int lptr=5;
@@ -402,7 +402,7 @@ namespace bwf_com_bridge
                     bwsndorder(myorder);
                     return -10;
                 }
-                else if ((byte)data[1] == (byte)0x73 && (byte)data[2] == (byte)0x75 && (byte)data[3] == (byte)0x62 && (byte)data[4] == (byte)0x5d)
+                else if (data[1] == 0x73 && data[2] == 0x75 && data[3] == 0x62 && data[4] == 0x5d)
                 {
                     String mystock;
                     int lptr=5;
@@ -554,7 +554,7 @@ namespace bwf_com_bridge
             currentDomain.AssemblyResolve += new ResolveEventHandler(currentDomain_AssemblyResolve);
 
             m_Session = new BWSession();
-            myLogFile(logfile, "bwinit(), bwf_com_bridge.dll version 20141231");
+            myLogFile(logfile, "bwinit(), bwf_com_bridge.dll version " + ver);
 
             timer1.Elapsed += new ElapsedEventHandler(onTimer);
             timer1.Enabled = true;
@@ -609,8 +609,7 @@ namespace bwf_com_bridge
             int idx = mrktIP.IndexOf(":", 0);
             if (idx != -1)
             {
-                string mrktPortS = mrktIP;
-                mrktPortS = mrktPortS.Remove(0, idx + 1);
+                string mrktPortS = mrktIP.Remove(0, idx + 1);
                 mrktIP = mrktIP.Remove(idx);
                 mrktPort = Convert.ToUInt32(mrktPortS);
             }
@@ -619,8 +618,7 @@ namespace bwf_com_bridge
             idx = ordrIP.IndexOf(":", 0);
             if (idx != -1)
             {
-                string ordrPortS = ordrIP;
-                ordrPortS = ordrPortS.Remove(0, idx + 1);
+                string ordrPortS = ordrIP.Remove(0, idx + 1);
                 ordrIP = ordrIP.Remove(idx);
                 ordrPort = Convert.ToUInt32(ordrPortS);
             }
@@ -837,8 +835,7 @@ namespace bwf_com_bridge
             // A negative tick value is sent as 0 so that it fits in the unsigned ext1 byte.
             if (TickVal < 0)
                 TickVal = 0;
-            int tm = 0;
-            AddEvent('I', symbolData.Symbol, "", (float)symbolData.Level1.Bid.Value, (int)symbolData.Level1.BidSize, (float)symbolData.Level1.Ask.Value, (int)symbolData.Level1.AskSize, (byte)TickVal, (byte)tm);
+            AddEvent('I', symbolData.Symbol, "", (float)symbolData.Level1.Bid.Value, (int)symbolData.Level1.BidSize, (float)symbolData.Level1.Ask.Value, (int)symbolData.Level1.AskSize, (byte)TickVal, 0);
 
             lData.m_SymbolData = symbolData;
 
@@ -848,15 +845,15 @@ namespace bwf_com_bridge
                 // Only the trades at indices 0 to 5 are sent, from the oldest to the newest.
                 for (int i = pTmpList.Count - 1; i >= 0; i--)
                 {
-                    MsgTrade level2Quote = (MsgTrade)pTmpList[i];
+                    MsgTrade trade = (MsgTrade)pTmpList[i];
                     if (i <= 5)
                     {
-                        if (level2Quote.FeedID == (int)FeedId.SELX || level2Quote.FeedID == (int)FeedId.SELA)
+                        if (trade.FeedID == (int)FeedId.SELX || trade.FeedID == (int)FeedId.SELA)
                         {
-                            AddEvent('P', (string)level2Quote.Symbol, (string)level2Quote.MarketMaker, (float)level2Quote.Price.Value, (int)level2Quote.TradeSize.Value, 0f, 0, 0, 0);
+                            AddEvent('P', (string)trade.Symbol, (string)trade.MarketMaker, (float)trade.Price.Value, (int)trade.TradeSize.Value, 0f, 0, 0, 0);
                         }
                         else
-                            AddEvent('p', (string)level2Quote.Symbol, (string)level2Quote.MarketMaker, (float)level2Quote.Price.Value, (int)level2Quote.TradeSize.Value, 0f, 0, 0, 0);
+                            AddEvent('p', (string)trade.Symbol, (string)trade.MarketMaker, (float)trade.Price.Value, (int)trade.TradeSize.Value, 0f, 0, 0, 0);
                     }
                 }
             }
@@ -1060,7 +1057,7 @@ namespace bwf_com_bridge
             // A book is rebuilt when BookUpdate is set. When it is not set, a forced rebuild
             // happens after tmout milliseconds, but only if level 1 data has changed since the
             // last rebuild. tmout is 5000 ms for most books and 30000 ms for book 2.
-            bool timeout = ((Environment.TickCount - lData.lastEcnBookRefresh[bk]) >= tmout) ? true : false;
+            bool timeout = ((Environment.TickCount - lData.lastEcnBookRefresh[bk]) >= tmout);
             if (!lData.BookUpdate[bk])
             {
                 if (timeout)
@@ -1083,7 +1080,7 @@ namespace bwf_com_bridge
 
             ArrayList bids = new ArrayList();
             ArrayList offers = new ArrayList();
-            string osibUpdates = "";
+            string bookMsg = "";
             bool inserted;
 
             lock (lData.mymaplock[bk])
@@ -1106,10 +1103,10 @@ namespace bwf_com_bridge
                             {
                                 if (mm.Bid != 0 && lData.lastBookBidOfr[bk] == -1 && (float)mm.Bid > lData.lastBookPrc[bk])
                                 {
-                                    if (osibUpdates == "")
+                                    if (bookMsg == "")
                                     {
-                                        osibUpdates = string.Format("Book{0:d}, bid:{1:f} last:{2:f}", bk, mm.Bid, lData.lastBookPrc[bk], usaFmt);
-                                        osibUpdates = mrktIP + ": " + assetn + " Tossed " + osibUpdates;
+                                        bookMsg = string.Format("Book{0:d}, bid:{1:f} last:{2:f}", bk, mm.Bid, lData.lastBookPrc[bk], usaFmt);
+                                        bookMsg = mrktIP + ": " + assetn + " Tossed " + bookMsg;
                                     }
                                     lData.ecnMap[bk].Remove(prc);
                                     mm = null;
@@ -1157,10 +1154,10 @@ namespace bwf_com_bridge
                             {
                                 if (mm.Ask != 0 && lData.lastBookBidOfr[bk] == 1 && (float)mm.Ask < lData.lastBookPrc[bk])
                                 {
-                                    if (osibUpdates == "")
+                                    if (bookMsg == "")
                                     {
-                                        osibUpdates = string.Format("Book{0:d}, ask:{1:f} last:{2:f}", bk, mm.Ask, lData.lastBookPrc[bk], usaFmt);
-                                        osibUpdates = mrktIP + ": " + assetn + " Tossed " + osibUpdates;
+                                        bookMsg = string.Format("Book{0:d}, ask:{1:f} last:{2:f}", bk, mm.Ask, lData.lastBookPrc[bk], usaFmt);
+                                        bookMsg = mrktIP + ": " + assetn + " Tossed " + bookMsg;
                                     }
                                     lData.ecnMap[bk].Remove(prc);
                                     mm = null;
@@ -1214,20 +1211,20 @@ namespace bwf_com_bridge
                 if (timeout)
                     lData.lastEcnBookRefresh[bk] = Environment.TickCount;
 
-                if (osibUpdates != "")
+                if (bookMsg != "")
                 {
-                    myLogFile(logfile, osibUpdates);
+                    myLogFile(logfile, bookMsg);
                 }
                 lData.lastEcnBookUpdate[bk] = Environment.TickCount;
             }
 
             // Book 2 publishes 9 levels and every other book publishes 5. Slots are indexed from
             // 1, so llastbook[0] is never used.
-            int m_nSize;
+            int levels;
             if (bk == 2)
-                m_nSize = 9;
+                levels = 9;
             else
-                m_nSize = 5;
+                levels = 5;
 
             float tbestbid = 0;
             float tbestofr = 0;
@@ -1238,9 +1235,9 @@ namespace bwf_com_bridge
                 MsgLevel2 level2Quote;
                 level2Quote = (MsgLevel2)bids[i];
 
-                // Price levels past m_nSize are ignored. nidx keeps counting per side, so the bids
-                // and offers fill their own slots 1..m_nSize independently.
-                if (nidx <= m_nSize)
+                // Only the first levels price levels are used. nidx keeps counting per side, so the
+                // bids and offers fill their own slots 1..levels independently.
+                if (nidx <= levels)
                 {
                     if (tbestbid == 0)
                         tbestbid = (float)level2Quote.Bid;
@@ -1255,7 +1252,7 @@ namespace bwf_com_bridge
                 MsgLevel2 level2Quote;
                 level2Quote = (MsgLevel2)offers[i];
 
-                if (nidx <= m_nSize)
+                if (nidx <= levels)
                 {
                     if (tbestofr == 0)
                         tbestofr = (float)level2Quote.Ask;
@@ -1283,8 +1280,8 @@ namespace bwf_com_bridge
                         {
                             lData.BookCrossedTm[bk] = Environment.TickCount;
                             String bkNo = string.Format("{0:d}", bk);
-                            osibUpdates = string.Format(" l1[{0:f} {1:f}] b[{2:f} {3:f}]", lData.tbid, lData.tofr, tbestbid, tbestofr, usaFmt);
-                            lData.CrossedMsg = "L1 crossed Book" + bkNo + osibUpdates + " ";
+                            bookMsg = string.Format(" l1[{0:f} {1:f}] b[{2:f} {3:f}]", lData.tbid, lData.tofr, tbestbid, tbestofr, usaFmt);
+                            lData.CrossedMsg = "L1 crossed Book" + bkNo + bookMsg + " ";
                         }
                     }
                 }
@@ -1298,7 +1295,7 @@ namespace bwf_com_bridge
                     {
                         lData.BookCrossedTm[bk] = Environment.TickCount;
                         String bkNo = string.Format("{0:d}", bk);
-                        osibUpdates = string.Format(" l1[{0:f} {1:f}] b[{2:f} {3:f}]", lData.tbid, lData.tofr, tbestbid, tbestofr, usaFmt);
+                        bookMsg = string.Format(" l1[{0:f} {1:f}] b[{2:f} {3:f}]", lData.tbid, lData.tofr, tbestbid, tbestofr, usaFmt);
                         lData.CrossedMsg = "Book" + bkNo + " Crossed ";
                     }
                 }
@@ -1308,7 +1305,7 @@ namespace bwf_com_bridge
                 }
             }
 
-            for (idx = 1; idx <= m_nSize; idx++)
+            for (idx = 1; idx <= levels; idx++)
             {
                 idxS = string.Format("{0:d}", idx);
                 // Book 2's sizes are divided by 100 before they are compared and sent. For
@@ -1802,13 +1799,13 @@ namespace bwf_com_bridge
                 switch (cs_msg_Type)
                 {
                     case CS_MESSAGE.CBW_RISK:
-                        MsgRisk level2Quote = (object)msg as MsgRisk;
-                        if (level2Quote != null)
+                        MsgRisk riskMsg = (object)msg as MsgRisk;
+                        if (riskMsg != null)
                         {
                             String risk = string.Format("ID={0:d},MOS={1:d},MPS={2:d},MGL={3:f2},MNL={4:f2},MOO={5:d},MP={6:d},CT={7:d},SR={8:d},SM={9:f2},B={10:f2},BM={11:f2}",
-                                level2Quote.UserID, level2Quote.MaxOrderSize, level2Quote.MaxPositionSize, level2Quote.MaxGrossLoss, level2Quote.MaxNetLoss,
-                                level2Quote.MaxOpenOrders, level2Quote.MaxNumberPositions, level2Quote.CanTrade, (level2Quote.ShortRule.Value ? 1 : 0), level2Quote.ShortMultiplier,
-                                level2Quote.Balance, level2Quote.BalanceMultiplier);
+                                riskMsg.UserID, riskMsg.MaxOrderSize, riskMsg.MaxPositionSize, riskMsg.MaxGrossLoss, riskMsg.MaxNetLoss,
+                                riskMsg.MaxOpenOrders, riskMsg.MaxNumberPositions, riskMsg.CanTrade, (riskMsg.ShortRule.Value ? 1 : 0), riskMsg.ShortMultiplier,
+                                riskMsg.Balance, riskMsg.BalanceMultiplier);
                             lock (mydtalock)
                             {
                                 myData = myData + "~RISK," + risk + "|";
@@ -2027,13 +2024,13 @@ namespace bwf_com_bridge
             System.Reflection.Assembly asm = null;
             String path = "";
             if (args.Name.Contains("zlib"))
-                path = ("\\tymdata\\zlib-bw.net.dll");
+                path = "\\tymdata\\zlib-bw.net.dll";
 
             if (!path.Equals(""))
             {
                 try
                 {
-                    asm = System.Reflection.Assembly.LoadFrom("\\tymdata\\zlib-bw.net.dll");
+                    asm = System.Reflection.Assembly.LoadFrom(path);
                 }
                 catch { }
             }
