@@ -80,8 +80,8 @@ namespace Tests
             Assert.Equal("Listening on port 7100", ui.Do(() => Control<Label>("dynamicLabel").Text));
             Assert.Equal(new[] { "Sim101", "Acct2" }, ui.Do(() => Control<ComboBox>("acctBox").Items.Cast<string>().ToArray()));
             Assert.Equal(new[] { "ESU6", "YMU6" }, ui.Do(() => Control<ComboBox>("assetBox").Items.Cast<string>().ToArray()));
-            Assert.Equal("FLAT", ui.Do(() => Control<Button>("button_FILL").Text));
-            Assert.Equal(Color.Yellow, ui.Do(() => Control<Button>("button_FILL").BackColor));
+            Assert.Equal("FLAT", ui.Do(() => Control<Button>("button_FLAT").Text));
+            Assert.Equal(Color.Yellow, ui.Do(() => Control<Button>("button_FLAT").BackColor));
             using (new TcpClient("127.0.0.1", 7100)) { }
         }
 
@@ -195,7 +195,7 @@ namespace Tests
         {
             Start(7308);
             Account sim = Globals.Accounts[1];
-            Button flat = Control<Button>("button_FILL");
+            Button flat = Control<Button>("button_FLAT");
             sim.Positions.Add(new Position(sim, new Instrument(ES, "Globex"), MarketPosition.Long, 2, 2100));
             ui.WaitFor(() => flat.Text == "FLAT +2");
             Assert.Equal(Color.Lime, ui.Do(() => flat.BackColor));
@@ -233,7 +233,7 @@ namespace Tests
         {
             Start(7310);
             Account sim = Globals.Accounts[1];
-            Button flat = Control<Button>("button_FILL");
+            Button flat = Control<Button>("button_FLAT");
             MethodInfo hand = Type.GetType("Program, ZallaLiaHost").GetMethod("Hand", BindingFlags.NonPublic | BindingFlags.Static);
             TextWriter stderr = Console.Error;
             var errors = new StringWriter();

@@ -65,7 +65,7 @@ namespace NinjaTrader.Strategy
     private Form       frmTymHandler = null;
     private ComboBox   acctBox;
     private ComboBox   assetBox;
-    private Button     button_FILL;
+    private Button     button_FLAT;
     private Label      dynamicLabel;
     private CheckBox   onTopCheckBox;
 
@@ -189,13 +189,13 @@ namespace NinjaTrader.Strategy
       
       tcpClient.NoDelay = true;
       NetworkStream clientStream = tcpClient.GetStream();
-      byte[] message = new byte[4096]; 
+      byte[] readBuffer = new byte[4096]; 
       while (!stopAll)
       {
         int bytesRead = 0; 
         try
         {
-          bytesRead = clientStream.Read(message, 0, 4096);
+          bytesRead = clientStream.Read(readBuffer, 0, readBuffer.Length);
         }
         catch 
         {
@@ -205,7 +205,7 @@ namespace NinjaTrader.Strategy
         if (bytesRead == 0) break;
         
         ASCIIEncoding encoder = new ASCIIEncoding(); 
-        string rcvdStr        = encoder.GetString(message, 0, bytesRead).ToUpper();
+        string rcvdStr        = encoder.GetString(readBuffer, 0, bytesRead).ToUpper();
         
         // A request split across two reads arrives as two fragments, each queued as a separate
         // request.
@@ -401,20 +401,19 @@ namespace NinjaTrader.Strategy
       { 
         lastLiveChkTm = Environment.TickCount;
         
-        string ntsM = "?\r\n";
-        byte[] buffer2 = System.Text.Encoding.ASCII.GetBytes(ntsM); 
+        byte[] buffer = System.Text.Encoding.ASCII.GetBytes("?\r\n"); 
                 
         foreach (string reqKeys in HTreqs.Keys)
         {
-          string[] spprts = reqKeys.Split(',');
-          TcpClient tc = (TcpClient)HTreqs[spprts[0]+","];
+          string[] parts = reqKeys.Split(',');
+          TcpClient tc = (TcpClient)HTreqs[parts[0]+","];
           // Only "<handle>," entries have an empty second part, so each connected client gets
           // exactly one "?" per interval.
-          if (tc != null && spprts[1] == "")
+          if (tc != null && parts[1] == "")
           {
             try 
             {
-              tc.GetStream().Write(buffer2, 0, buffer2.Length);
+              tc.GetStream().Write(buffer, 0, buffer.Length);
               tc.GetStream().Flush();
             }
             catch{}
@@ -450,9 +449,9 @@ namespace NinjaTrader.Strategy
       
       if (assetListAdj.Length >= 1)
       {
-        string[] spprts = assetListAdj.ToUpper().Split(',');
+        string[] parts = assetListAdj.ToUpper().Split(',');
         
-        foreach (string assetn in spprts)
+        foreach (string assetn in parts)
         {
           if (assetn != "")
           {
@@ -482,13 +481,13 @@ namespace NinjaTrader.Strategy
       // first two space-separated parts of the name.
       for (int ix = 0; ix < BarsArray.Length; ix++)
       {  // bip appears to be the same regardess of instrument, so using space spec
-        string[] spprts = BarsArray[ix].BarsData.Instrument.ToString().Split(' ');
+        string[] parts = BarsArray[ix].BarsData.Instrument.ToString().Split(' ');
 
         // Duplicate keys throw and are ignored by the catch.
-        try { HTsymb.Add("bip:"+spprts[0]+" "+spprts[1], ix); }
+        try { HTsymb.Add("bip:"+parts[0]+" "+parts[1], ix); }
         catch {}
 
-        try { addExchPerms(spprts[2]); }
+        try { addExchPerms(parts[2]); }
         catch {}
       }
       
@@ -603,11 +602,11 @@ namespace NinjaTrader.Strategy
             byte[] buffer = System.Text.Encoding.ASCII.GetBytes(message); 
             foreach (string skt_sym in HTreqs.Keys)
             {
-              string[] spprts = skt_sym.Split(',');
+              string[] parts = skt_sym.Split(',');
 
-              if (spprts[1] == "b"+assetn)
+              if (parts[1] == "b"+assetn)
               {
-                TcpClient tc = (TcpClient)HTreqs[spprts[0]+","];
+                TcpClient tc = (TcpClient)HTreqs[parts[0]+","];
                 if (tc != null)
                 {
                   try {tc.GetStream().Write(buffer, 0, buffer.Length);}
@@ -651,10 +650,10 @@ namespace NinjaTrader.Strategy
         byte[] buffer = System.Text.Encoding.ASCII.GetBytes(message); 
         foreach (string skt_sym in HTreqs.Keys)
         {
-          string[] spprts = skt_sym.Split(',');
-          if (spprts[1] == "m"+assetn)
+          string[] parts = skt_sym.Split(',');
+          if (parts[1] == "m"+assetn)
           {
-            TcpClient tc = (TcpClient)HTreqs[spprts[0]+","];
+            TcpClient tc = (TcpClient)HTreqs[parts[0]+","];
             if (tc != null)
             {
               try {tc.GetStream().Write(buffer, 0, buffer.Length);}
@@ -784,11 +783,11 @@ namespace NinjaTrader.Strategy
         byte[] buffer = System.Text.Encoding.ASCII.GetBytes(dBuffer); 
         foreach (string skt_sym in HTreqs.Keys)
         {
-          string[] spprts = skt_sym.Split(',');
+          string[] parts = skt_sym.Split(',');
 
-          if (spprts[1] == "m"+symb)
+          if (parts[1] == "m"+symb)
           {
-            tc = (TcpClient)HTreqs[spprts[0]+","];
+            tc = (TcpClient)HTreqs[parts[0]+","];
             if (tc != null)
             {
               try {tc.GetStream().Write(buffer, 0, buffer.Length);}
@@ -983,8 +982,8 @@ namespace NinjaTrader.Strategy
       // Closes each client's socket so the reader threads' blocking Read fails and they exit.
       foreach (string skt_sym in HTreqs.Keys)
       {
-        string[] spprts = skt_sym.Split(',');
-        TcpClient tc = (TcpClient)HTreqs[spprts[0]+","];
+        string[] parts = skt_sym.Split(',');
+        TcpClient tc = (TcpClient)HTreqs[parts[0]+","];
         if (tc != null)
         { try {tc.Close();} catch {} }
       }
@@ -1010,7 +1009,7 @@ namespace NinjaTrader.Strategy
       // Control elements
       acctBox       = new ComboBox();
       assetBox      = new ComboBox();
-      button_FILL   = new Button();
+      button_FLAT   = new Button();
       onTopCheckBox = new CheckBox();
       dynamicLabel  = new Label();
 
@@ -1047,9 +1046,9 @@ namespace NinjaTrader.Strategy
 
       if (assetListAdj.Length >= 1)
       {
-        string[] spprts = assetListAdj.ToUpper().Split(',');
+        string[] parts = assetListAdj.ToUpper().Split(',');
         
-        foreach (string assetn in spprts)
+        foreach (string assetn in parts)
         {
           assetBox.Items.Add(assetn);
           
@@ -1059,14 +1058,14 @@ namespace NinjaTrader.Strategy
         
       }
 
-      button_FILL.BackColor = System.Drawing.Color.Yellow;
-      button_FILL.Location  = new Point(125, 20);
-      button_FILL.Name      = "button_FLAT";
-      button_FILL.Size      = new System.Drawing.Size(69, 37);
-      button_FILL.Font      = new System.Drawing.Font(button_FILL.Font, FontStyle.Bold);
-      button_FILL.Text      = "FLAT";
-      button_FILL.UseVisualStyleBackColor = false;
-      button_FILL.Click     += new EventHandler(button_FILL_Click);
+      button_FLAT.BackColor = System.Drawing.Color.Yellow;
+      button_FLAT.Location  = new Point(125, 20);
+      button_FLAT.Name      = "button_FLAT";
+      button_FLAT.Size      = new System.Drawing.Size(69, 37);
+      button_FLAT.Font      = new System.Drawing.Font(button_FLAT.Font, FontStyle.Bold);
+      button_FLAT.Text      = "FLAT";
+      button_FLAT.UseVisualStyleBackColor = false;
+      button_FLAT.Click     += new EventHandler(button_FLAT_Click);
 
       onTopCheckBox.Name      = "OnTopBox";
       onTopCheckBox.Text      = "";
@@ -1088,7 +1087,7 @@ namespace NinjaTrader.Strategy
       frmTymHandler.Controls.Add(dynamicLabel);
       frmTymHandler.Controls.Add(acctBox);
       frmTymHandler.Controls.Add(assetBox);
-      frmTymHandler.Controls.Add(button_FILL);      
+      frmTymHandler.Controls.Add(button_FLAT);      
       frmTymHandler.Controls.Add(onTopCheckBox);
       frmTymHandler.TopMost = true;
       frmTymHandler.Size    = new Size(220, 73+SystemInformation.CaptionHeight);
@@ -1110,7 +1109,7 @@ namespace NinjaTrader.Strategy
     /// Sends a market order for the full quantity on the chosen account and contract to close it;
     /// does nothing when no such position exists or the account is not the strategy's.
     /// </summary>
-    private void button_FILL_Click(object sender, EventArgs e)
+    private void button_FLAT_Click(object sender, EventArgs e)
     {
       foreach (Account acct in Globals.Accounts)
       {
@@ -1171,13 +1170,13 @@ namespace NinjaTrader.Strategy
             {
               if (p.MarketPosition == MarketPosition.Long)
               {
-                button_FILL.Text = "FLAT +"+p.Quantity;
-                button_FILL.BackColor = System.Drawing.Color.Lime;
+                button_FLAT.Text = "FLAT +"+p.Quantity;
+                button_FLAT.BackColor = System.Drawing.Color.Lime;
               }
               else if (p.MarketPosition == MarketPosition.Short)
               {
-                button_FILL.Text = "FLAT -"+p.Quantity;
-                button_FILL.BackColor = System.Drawing.Color.Pink;
+                button_FLAT.Text = "FLAT -"+p.Quantity;
+                button_FLAT.BackColor = System.Drawing.Color.Pink;
               }
               return;
             }
@@ -1185,8 +1184,8 @@ namespace NinjaTrader.Strategy
         }
       }
 
-      button_FILL.BackColor = System.Drawing.Color.Yellow;
-      button_FILL.Text = "FLAT";
+      button_FLAT.BackColor = System.Drawing.Color.Yellow;
+      button_FLAT.Text = "FLAT";
     }
     
     #region Properties
